@@ -1,0 +1,5 @@
+namespace AlroZo.Models
+{
+    /// <summary>残留条目的类型。</summary>
+    internal enum LeftoverKind { Folder, File, RegistryKey, RegistryValue, Service, ScheduledTask }
+}
