@@ -69,7 +69,7 @@ namespace AlroZo.Core
                 // Every entry with at least one outcome points at the same backup. An app with no
                 // outcomes gets none, so it cannot be undone from history.
                 e.BackupFile = result.BackupFile;
-                if (kv.Value == ItemOutcome.Cleaned)
+                if (kv.Value == ItemOutcome.Deleted)
                 {
                     e.Deleted++;
                     // Only file-system items with a positive size add space. Registry items count

@@ -20,7 +20,7 @@ namespace AlroZo.Core
         /// constructor's Compile calls depend on it. Field initialisers run before the constructor
         /// body, so it is always set by then.
         /// </summary>
-        static readonly string SysDrive = (Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\").TrimEnd('\\');
+        static readonly string SysDrive = (Path.GetPathRoot(Environment.SystemDirectory is "" ? null : Environment.SystemDirectory) ?? @"C:\").TrimEnd('\\');
 
         sealed class Rule
         {

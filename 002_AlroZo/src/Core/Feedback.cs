@@ -75,7 +75,7 @@ namespace AlroZo.Core
     /// </summary>
     internal static class FeedbackService
     {
-        const string Endpoint = "https://feedback.example/api/feedback/";
+        static string Endpoint => Updater.ServerUrl("api/feedback/", "https://feedback.example/api/feedback/");
         static string OutboxDir { get { return Path.Combine(Settings.DataDir, "feedback-outbox"); } }
 
         // 联系方式：QQ 号或邮箱

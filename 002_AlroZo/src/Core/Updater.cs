@@ -50,7 +50,14 @@ namespace AlroZo.Core
             }
         }
 
-        private static string ManifestSource => ManifestUrl;
+        private static string ManifestSource => ServerUrl("update.json", ManifestUrl);
+
+        /// <summary>设置了环境变量 ALROZO_SERVER（服务器基地址）时用它代替内置地址，没设置时用内置地址。</summary>
+        internal static string ServerUrl(string path, string builtIn)
+        {
+            string server = Environment.GetEnvironmentVariable("ALROZO_SERVER");
+            return string.IsNullOrEmpty(server) ? builtIn : server.TrimEnd('/') + "/" + path;
+        }
 
         /// <summary>只有本程序通过安装程序安装后才允许升级；便携版和更新后的临时副本都不是。</summary>
         public static bool IsInstalled

@@ -16,7 +16,7 @@ namespace AlroZo.UI
     /// </summary>
     internal sealed class DiskPage : Panel
     {
-        private readonly string drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
+        private readonly string drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory is "" ? null : Environment.SystemDirectory) ?? "C:\\";
         private readonly Label subtitle = new Label();
         private readonly StatsBanner banner = new StatsBanner();
         private readonly SegmentBar tabs = new SegmentBar();
