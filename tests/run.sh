@@ -8,5 +8,6 @@ t=$(mktemp -d)
 trap 'rm -rf "$t"' EXIT
 mkdir -p "$t/reg"
 export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
-HOME="$t" MONO_REGISTRY_PATH="$t/reg" LD_LIBRARY_PATH="$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
-  dotnet test "$root/AlroZo.slnx" --no-build -nologo "$@"
+x=(); [ -n "${DISPLAY:-}" ] || x=(xvfb-run -a)
+HOME="$t" MONO_REGISTRY_PATH="$t/reg" LD_PRELOAD="$root/stubs/win32/libkernel32.so" LD_LIBRARY_PATH="$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
+  "${x[@]}" dotnet test "$root/AlroZo.slnx" --no-build -nologo "$@"

@@ -57,7 +57,8 @@ namespace AlroZo.Core
                     else if (n == pub && pub.Length >= 2)
                     {
                         var mine = SubDirs(sub).Where(s => names.Contains(Norm(Leaf(s)))).ToList();
-                        if (mine.Count == 0) AddPath(sub, LeftoverKind.Folder, "以发布者命名的文件夹", pubShared);
+                        if (mine.Count == 0)   // 里面有以其他程序命名的文件夹时也可能共用
+                            AddPath(sub, LeftoverKind.Folder, "以发布者命名的文件夹", pubShared || SubDirs(sub).Any(s => other.Any(o => o.Names.Contains(Norm(Leaf(s))))));
                         else if (Entries(sub) == mine.Count && !pubShared) AddPath(sub, LeftoverKind.Folder, "发布者文件夹，只存有该程序的数据", false);
                         else foreach (var s in mine) AddPath(s, LeftoverKind.Folder, "发布者文件夹中以程序名命名的文件夹", false);
                     }
@@ -69,7 +70,7 @@ namespace AlroZo.Core
             {
                 if (isMenu)
                     foreach (var sub in SubDirs(dir).Where(s => names.Contains(Norm(Leaf(s))) || Norm(Leaf(s)) == pub && pub.Length >= 2))
-                        AddPath(sub, LeftoverKind.Folder, "开始菜单中的程序文件夹", names.Contains(Norm(Leaf(sub))) ? false : pubShared);
+                        AddPath(sub, LeftoverKind.Folder, "开始菜单中的程序文件夹", !names.Contains(Norm(Leaf(sub))) && pubShared);
                 foreach (var lnk in PathUtil.EnumerateFilesSafe(dir, "*.lnk", isMenu ? 2 : 0))
                 {
                     string target = AppLocator.ShortcutTarget(lnk);
@@ -126,8 +127,9 @@ namespace AlroZo.Core
                         Reason = "程序目录中的服务" + (shown.Length > 0 && shown[0] != '@' ? "：" + shown : "") });
                 });
 
-            // ---- 计划任务：%windir%\System32\Tasks 下每个文件是一个任务（XML）
-            string tasks = Combine(Env("windir", Environment.SpecialFolder.Windows), "System32", "Tasks");
+            // ---- 计划任务：%windir%\System32\Tasks 下每个文件是一个任务（XML）；32 位进程经 Sysnative 看到真正的 System32
+            string tasks = Combine(Env("windir", Environment.SpecialFolder.Windows),
+                                   Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "Tasks");
             if (tasks != null)
                 foreach (var f in PathUtil.EnumerateFilesSafe(tasks, "*", 8))
                 {
