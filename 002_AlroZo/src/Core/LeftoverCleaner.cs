@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using Microsoft.VisualBasic.FileIO;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -102,11 +102,8 @@ namespace AlroZo.Core
         /// 删到回收站：框架自带的 Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile / DeleteDirectory
         static void Recycle(string path, bool folder)
         {
-            var fs = Type.GetType("Microsoft.VisualBasic.FileIO.FileSystem, Microsoft.VisualBasic, Version=10.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", true);
-            object ui = Enum.Parse(fs.Assembly.GetType("Microsoft.VisualBasic.FileIO.UIOption"), "OnlyErrorDialogs");
-            object bin = Enum.Parse(fs.Assembly.GetType("Microsoft.VisualBasic.FileIO.RecycleOption"), "SendToRecycleBin");
-            try { fs.GetMethod(folder ? "DeleteDirectory" : "DeleteFile", new[] { typeof(string), ui.GetType(), bin.GetType() }).Invoke(null, new[] { path, ui, bin }); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            if (folder) FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+            else FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
         }
 
         static bool DeleteAtReboot(string path, bool folder)

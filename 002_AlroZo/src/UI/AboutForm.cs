@@ -44,6 +44,7 @@ namespace AlroZo.UI
             Controls.Add(site);
             Controls.Add(ok);
             ClientSize = new Size(W, ok.Bottom + Ui.S(24));
+            Shown += (s, e) => ok.Focus();
         }
 
         /// <summary>用默认浏览器打开网址，默认是更新站点。</summary>

@@ -66,6 +66,7 @@ namespace AlroZo.UI
 
             AddButton(notice == null ? "关闭" : "知道了", true, (s, e) => Close());
             CancelButton = buttons[0];
+            Shown += (s, e) => buttons[0].Focus();
         }
 
         /// <summary>按钮从右往左排，第一个在最右边。</summary>

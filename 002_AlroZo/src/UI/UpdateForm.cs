@@ -25,6 +25,7 @@ namespace AlroZo.UI
         string status;
         int percent = -1;
         bool busy, failed;
+        int notesBottom;
 
         int W => Ui.S(520);
         int Pad => Ui.S(28);
@@ -70,14 +71,17 @@ namespace AlroZo.UI
             var card = new CardPanel { Padding = new Padding(Ui.S(14), Ui.S(12), Ui.S(6), Ui.S(12)) };
             notes.Multiline = true;
             notes.ReadOnly = true;
-            notes.ScrollBars = ScrollBars.Vertical;
             notes.BorderStyle = BorderStyle.None;
             notes.BackColor = Ui.Surface;
             notes.ForeColor = Ui.Text;
             notes.Dock = DockStyle.Fill;
             notes.Text = string.IsNullOrWhiteSpace(info.Notes) ? "（没有更新说明）" : info.Notes.Replace("\r", "").Replace("\n", "\r\n");
+            // 说明不长时卡片跟着变矮，太长才出滚动条
+            int h = TextRenderer.MeasureText(notes.Text, Ui.Font, new Size(W - Pad * 2 - Ui.S(40), 0), TextFormatFlags.WordBreak | Plain).Height;
+            notes.ScrollBars = h > Ui.S(220) ? ScrollBars.Vertical : ScrollBars.None;
             card.Controls.Add(notes);
-            card.Bounds = new Rectangle(Pad, Ui.S(92), W - Pad * 2, Ui.S(200));
+            card.Bounds = new Rectangle(Pad, Ui.S(92), W - Pad * 2, Math.Max(Ui.S(60), Math.Min(Ui.S(220), h)) + card.Padding.Vertical + Ui.S(4));
+            notesBottom = card.Bottom;
 
             foreach (var b in new[] { update, later })
             {
@@ -100,7 +104,7 @@ namespace AlroZo.UI
             Shown += (s, e) => update.Focus();
         }
 
-        Rectangle StatusRect => new Rectangle(Pad, Ui.S(92) + Ui.S(200) + Ui.S(14), W - Pad * 2, Ui.S(38));
+        Rectangle StatusRect => new Rectangle(Pad, notesBottom + Ui.S(14), W - Pad * 2, Ui.S(38));
 
         async Task DownloadAsync()
         {
