@@ -125,6 +125,25 @@ static class Seed
         Set(HKCU, Exts + ext + @"\UserChoice", "ProgId", progId);
     }
 
+    // A shortcut (.lnk, Shell Link format) to a local file: header plus a LinkInfo with the Unicode path.
+    static void Lnk(string file, string target)
+    {
+        var u = System.Text.Encoding.Unicode;
+        byte[] path = u.GetBytes(target + "\0"), none = u.GetBytes("\0");
+        var m = new System.IO.MemoryStream();
+        var w = new System.IO.BinaryWriter(m);
+        w.Write(0x4C); w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+        w.Write(0x2 | 0x80); w.Write(0x20); w.Write(new byte[24]); w.Write(0); w.Write(0); w.Write(1); w.Write(new byte[12]);
+        int vol = 0x24, ansi = vol + 0x11, uni = ansi + 2;
+        w.Write(uni + path.Length + none.Length); w.Write(0x24); w.Write(1); w.Write(vol); w.Write(ansi); w.Write(0); w.Write(ansi + 1);
+        w.Write(uni); w.Write(uni + path.Length);
+        w.Write(0x11); w.Write(3); w.Write(0); w.Write(0x10); w.Write((byte)0);    // VolumeID: fixed drive, no label
+        w.Write((byte)0); w.Write((byte)0); w.Write(path); w.Write(none);
+        w.Write(0);                                                                // no extra data
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+        System.IO.File.WriteAllBytes(file, m.ToArray());
+    }
+
     static void Main()
     {
         string PF = E("PF"), PF86 = E("PF86"), LOCAL = E("LOCAL"), U = E("U");
@@ -169,6 +188,13 @@ static class Seed
         Assoc(".mp3", "OldPlayer.mp3", "MP3 音频", op + "/OldPlayer.exe");
         Assoc(".txt", "LegacyEdit.txt", "文本文档", PF + "/LegacyEdit/LegacyEdit.exe");
         Set(HKCR, ".pdf", "Content Type", "application/pdf");
+
+        // shortcuts in the Start menu and on the public desktop
+        string menu = "/Microsoft/Windows/Start Menu/Programs/";
+        Lnk(E("ROAMING") + menu + "SampleSoft/示例看图.lnk", sv + "/SampleViewer.exe");
+        Lnk(E("ROAMING") + menu + "快速笔记.lnk", qn + "/QuickNote.exe");
+        Lnk(E("PD") + menu + "旧版播放器.lnk", op + "/OldPlayer.exe");
+        Lnk(E("C") + "/Users/Public/Desktop/示例压缩.lnk", sz + "/SampleZip.exe");
     }
 }
 EOF
