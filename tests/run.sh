@@ -6,8 +6,10 @@ make -s -C "$root/stubs/win32"
 dotnet build "$root/AlroZo.slnx" -nologo -v q
 t=$(mktemp -d)
 trap 'rm -rf "$t"' EXIT
-mkdir -p "$t/reg"
+mkdir -p "$t/reg" "$t/.mono"
+# Mono's own config maps kernel32.dll to functions of its own; this user config sends the rest to the stand-in.
+echo '<configuration><dllmap dll="i:kernel32.dll" target="libkernel32.so"/></configuration>' > "$t/.mono/config"
 export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 x=(); [ -n "${DISPLAY:-}" ] || x=(xvfb-run -a)
-HOME="$t" MONO_REGISTRY_PATH="$t/reg" LD_PRELOAD="$root/stubs/win32/libkernel32.so" LD_LIBRARY_PATH="$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
+HOME="$t" MONO_REGISTRY_PATH="$t/reg" LD_LIBRARY_PATH="$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
   "${x[@]}" dotnet test "$root/AlroZo.slnx" --no-build -nologo "$@"

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using AlroZo.Core;
 
@@ -35,6 +36,7 @@ namespace AlroZo.UI
         Rectangle updateRect, feedbackRect, aboutRect;
         int hot = -1;
         string hotLink;
+        readonly ToolTip tip = new ToolTip();
 
         public event Action<string> SelectedChanged;
         public event Action AboutClicked, FeedbackClicked, UpdateClicked;
@@ -108,7 +110,11 @@ namespace AlroZo.UI
             string link = updateRect.Contains(e.Location) && !updateBusy ? "update"
                 : feedbackRect.Contains(e.Location) ? "feedback" : aboutRect.Contains(e.Location) ? "about" : null;
             Cursor = i >= 0 || link != null ? Cursors.Hand : Cursors.Default;
-            if (i != hot || link != hotLink) { hot = i; hotLink = link; Invalidate(); }
+            if (i != hot || link != hotLink)
+            {
+                hot = i; hotLink = link; Invalidate();
+                tip.SetToolTip(this, link == "feedback" ? "意见反馈" : link == "about" ? "关于轻卸" : null);
+            }
             base.OnMouseMove(e);
         }
 
@@ -154,19 +160,19 @@ namespace AlroZo.UI
 
             // 菜单
             rects.Clear();
-            int y = Ui.S(84), x = Ui.S(12), w = Width - Ui.S(24);
+            int y = Ui.S(80), x = Ui.S(12), w = Width - Ui.S(24);
             for (int i = 0; i < items.Count; i++)
             {
                 var it = items[i];
                 if (it.GroupBefore != null)
                 {
-                    y += Ui.S(10);
-                    TextRenderer.DrawText(g, it.GroupBefore, Ui.SmallFont, new Rectangle(x + Ui.S(12), y, w, Ui.S(22)), Ui.Faint, Line);
-                    y += Ui.S(24);
+                    y += Ui.S(6);
+                    TextRenderer.DrawText(g, it.GroupBefore, Ui.SmallFont, new Rectangle(x + Ui.S(12), y, w, Ui.S(20)), Ui.Faint, Line);
+                    y += Ui.S(22);
                 }
-                var r = new Rectangle(x, y, w, Ui.S(38));
+                var r = new Rectangle(x, y, w, Ui.S(36));
                 rects.Add(r);
-                y += Ui.S(40);
+                y += Ui.S(38);
                 bool on = it.Key == selected;
                 if (on || i == hot)
                     using (GraphicsPath p = Ui.RoundRect(r, Ui.S(10)))
@@ -190,35 +196,38 @@ namespace AlroZo.UI
                 }
             }
 
-            // 底部：检查更新按钮
-            updateRect = new Rectangle(Ui.S(16), Height - Ui.S(52), Width - Ui.S(32), Ui.S(36));
+            // 底部一行：检查更新按钮 + 反馈、关于两个图标按钮
+            int by = Height - Ui.S(52), btn = Ui.S(36);
+            aboutRect = new Rectangle(Width - Ui.S(16) - btn, by, btn, btn);
+            feedbackRect = new Rectangle(aboutRect.X - Ui.S(6) - btn, by, btn, btn);
+            updateRect = new Rectangle(Ui.S(16), by, feedbackRect.X - Ui.S(8) - Ui.S(16), btn);
             using (GraphicsPath p = Ui.RoundRect(updateRect, updateRect.Height / 2f))
             using (SolidBrush b = new SolidBrush(updateHighlight ? (hotLink == "update" ? Ui.AccentHover : Ui.Accent)
                 : hotLink == "update" ? Ui.SegmentHot : Ui.TileBg))
                 g.FillPath(b, p);
             Color uc = updateHighlight ? Color.White : updateBusy ? Ui.Faint : Ui.Text;
-            string glyph = updateHighlight ? "\uE896" : "\uE895";
             Size us = TextRenderer.MeasureText(g, updateText, Font, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-            int ux = updateRect.X + Math.Max(Ui.S(8), (updateRect.Width - us.Width - Ui.S(24)) / 2);
+            int ux = updateRect.X + Math.Max(Ui.S(10), (updateRect.Width - us.Width - Ui.S(22)) / 2);
             using (Font f = Ui.IconFont(10f))
-                TextRenderer.DrawText(g, glyph, f, new Rectangle(ux, updateRect.Y, Ui.S(18), updateRect.Height), uc, Line | TextFormatFlags.HorizontalCenter);
-            TextRenderer.DrawText(g, updateText, Font, new Rectangle(ux + Ui.S(24), updateRect.Y, updateRect.Right - ux - Ui.S(28), updateRect.Height), uc, Line);
+                TextRenderer.DrawText(g, updateHighlight ? "\uE896" : "\uE895", f, new Rectangle(ux, by, Ui.S(16), btn), uc, Line | TextFormatFlags.HorizontalCenter);
+            TextRenderer.DrawText(g, updateText, Font, new Rectangle(ux + Ui.S(22), by, updateRect.Right - ux - Ui.S(30), btn), uc, Line);
+            foreach (var (rect, glyph, key) in new[] { (feedbackRect, "\uED15", "feedback"), (aboutRect, "\uE946", "about") })
+            {
+                if (hotLink == key)
+                    using (SolidBrush b = new SolidBrush(Ui.SegmentHot)) g.FillEllipse(b, rect);
+                using (Font f = Ui.IconFont(10f))
+                    TextRenderer.DrawText(g, glyph, f, rect, hotLink == key ? Ui.Accent : Ui.Muted, Line | TextFormatFlags.HorizontalCenter);
+            }
 
-            // 反馈 / 关于
-            int ly = updateRect.Y - Ui.S(36), half = (Width - Ui.S(32)) / 2;
-            feedbackRect = new Rectangle(Ui.S(16), ly, half, Ui.S(30));
-            aboutRect = new Rectangle(Ui.S(16) + half, ly, half, Ui.S(30));
-            DrawLink(g, feedbackRect, "\uED15", "意见反馈", hotLink == "feedback");
-            DrawLink(g, aboutRect, "\uE946", "关于轻卸", hotLink == "about");
-
-            // 存储小卡片：各磁盘剩余空间 + 清理记录
-            int rowH = Ui.S(44);
-            int cardH = Ui.S(12) + drives.Count * rowH + Ui.S(34);
-            var card = new Rectangle(Ui.S(16), ly - Ui.S(8) - cardH, Width - Ui.S(32), cardH);
+            // 存储小卡片：各磁盘剩余空间 + 清理记录；窗口矮时少列几个磁盘，放不下就不画
+            int rowH = Ui.S(44), room = by - Ui.S(12) - (y + Ui.S(12)) - Ui.S(46);
+            if (room < 0) return;
+            int n = Math.Min(drives.Count, room / rowH);
+            var card = new Rectangle(Ui.S(16), by - Ui.S(12) - Ui.S(46) - n * rowH, Width - Ui.S(32), Ui.S(46) + n * rowH);
             using (GraphicsPath p = Ui.RoundRect(card, Ui.S(12)))
             using (SolidBrush b = new SolidBrush(Ui.PageBg)) g.FillPath(b, p);
-            int cy = card.Y + Ui.S(10), cx = card.X + Ui.S(12), cw = card.Width - Ui.S(24);
-            foreach (var d in drives)
+            int cy = card.Y + Ui.S(12), cx = card.X + Ui.S(12), cw = card.Width - Ui.S(24);
+            foreach (var d in drives.Take(n))
             {
                 TextRenderer.DrawText(g, d.name, Ui.SmallFont, new Rectangle(cx, cy, cw, Ui.S(18)), Ui.Text, Line);
                 TextRenderer.DrawText(g, "可用 " + PathUtil.FormatSize(d.free) + " / " + PathUtil.FormatSize(d.total), Ui.SmallFont,
@@ -235,16 +244,6 @@ namespace AlroZo.UI
             using (Font f = Ui.IconFont(9f))
                 TextRenderer.DrawText(g, "\uE81C", f, new Rectangle(cx, cy, Ui.S(16), Ui.S(22)), Ui.Muted, Line);
             TextRenderer.DrawText(g, historySummary, Ui.SmallFont, new Rectangle(cx + Ui.S(22), cy, cw - Ui.S(22), Ui.S(22)), Ui.Muted, Line);
-        }
-
-        void DrawLink(Graphics g, Rectangle r, string glyph, string text, bool hover)
-        {
-            Color c = hover ? Ui.Accent : Ui.Muted;
-            Size s = TextRenderer.MeasureText(g, text, Ui.SmallFont, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-            int x = r.X + (r.Width - s.Width - Ui.S(20)) / 2;
-            using (Font f = Ui.IconFont(9f))
-                TextRenderer.DrawText(g, glyph, f, new Rectangle(x, r.Y, Ui.S(16), r.Height), c, Line);
-            TextRenderer.DrawText(g, text, Ui.SmallFont, new Rectangle(x + Ui.S(20), r.Y, s.Width + 2, r.Height), c, Line);
         }
     }
 }
