@@ -24,7 +24,8 @@ junk() { mkdir -p "$(dirname "$1")"; head -c "$2" /dev/urandom > "$1"; }     # a
 big() { mkdir -p "$(dirname "$1")"; truncate -s "$2" "$1"; }                  # a large (sparse) file
 
 # A stand-in uninstaller: $1 the script, $2 the uninstall key's folder in Mono's registry files
-# (relative, under $MONO_REGISTRY_PATH or $HOME/.mono/registry as the key's hive says), $3 a marker line.
+# (under $MONO_REGISTRY_PATH or $HOME/.mono/registry as the key's hive says, expanded when it runs), $3 the
+# installer that made it (an uninstaller's type decides its silent switch: Inno Setup, Nullsoft).
 uninstaller() {
   mkdir -p "$(dirname "$1")"
   cat > "$1" <<EOF
@@ -48,7 +49,7 @@ junk "$LOCAL/SampleSoft/SampleViewer/cache/thumbs.db" 3500000
 junk "$PD/SampleSoft/SampleViewer/license.dat" 600
 mkdir -p "$WIN/System32/Tasks/SampleSoft"
 cat > "$WIN/System32/Tasks/SampleSoft/SampleViewer Update" <<EOF
-<?xml version="1.0" encoding="UTF-16"?>
+<?xml version="1.0" encoding="UTF-8"?>
 <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
   <Actions Context="Author"><Exec><Command>$SV/updater.exe</Command><Arguments>/check</Arguments></Exec></Actions>
 </Task>

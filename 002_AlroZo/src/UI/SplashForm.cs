@@ -45,7 +45,7 @@ namespace AlroZo.UI
             // 进度条动画：一段亮块来回移动
             timer.Tick += (s, e) => { phase = (phase + 0.02f) % 1f; Invalidate(); };
             Shown += (s, e) => timer.Start();
-            FormClosed += (s, e) => timer.Dispose();
+            FormClosed += (s, e) => { timer.Dispose(); logo?.Dispose(); };
         }
 
         protected override void OnPaint(PaintEventArgs e)
