@@ -31,7 +31,6 @@ typedef struct { DIR *dir; char *path; char *pattern; } FINDHANDLE;
 #define ATTR_DIRECTORY 0x10
 #define ATTR_ARCHIVE 0x20
 #define ATTR_REPARSE 0x400
-#define MOVEFILE_REPLACE_EXISTING 0x1
 #define MOVEFILE_DELAY_UNTIL_REBOOT 0x4
 
 /* UTF-16 -> UTF-8, malloc'd. */
@@ -164,27 +163,19 @@ int FindClose(FINDHANDLE *h)
     return 1;
 }
 
-/* Delete-at-restart is recorded in a list ($ALROZO_PENDING_DELETES or ~/pending-deletes.txt); a
- * plain move renames. */
+/* Delete-at-restart (MOVEFILE_DELAY_UNTIL_REBOOT with no new name, the only use the code makes of it) is
+ * recorded in a list ($ALROZO_PENDING_DELETES or ~/pending-deletes.txt). */
 int MoveFileExW(const uint16_t *existing, const uint16_t *newName, uint32_t flags)
 {
+    if (newName || !(flags & MOVEFILE_DELAY_UNTIL_REBOOT)) return 0;
     char *from = local_path(existing);
     if (!from) return 0;
+    const char *list = getenv("ALROZO_PENDING_DELETES");
+    char buf[4096];
+    if (!list) { snprintf(buf, sizeof buf, "%s/pending-deletes.txt", getenv("HOME") ? getenv("HOME") : "."); list = buf; }
+    FILE *f = fopen(list, "a");
     int ok = 0;
-    if (flags & MOVEFILE_DELAY_UNTIL_REBOOT) {
-        if (!newName) {
-            const char *list = getenv("ALROZO_PENDING_DELETES");
-            char buf[4096];
-            if (!list) { snprintf(buf, sizeof buf, "%s/pending-deletes.txt", getenv("HOME") ? getenv("HOME") : "."); list = buf; }
-            FILE *f = fopen(list, "a");
-            if (f) { fprintf(f, "%s\n", from); ok = fclose(f) == 0; }
-        }
-    } else if (newName) {
-        char *to = local_path(newName);
-        struct stat st;
-        if (to && ((flags & MOVEFILE_REPLACE_EXISTING) || lstat(to, &st) != 0)) ok = rename(from, to) == 0;
-        free(to);
-    }
+    if (f) { fprintf(f, "%s\n", from); ok = fclose(f) == 0; }
     free(from);
     return ok;
 }

@@ -8,7 +8,6 @@ typedef uint32_t UINT;
 typedef intptr_t LRESULT;
 
 /* Messages (drag the window, cue banners) have no native window to go to: 0 = not handled. */
-LRESULT SendMessage(void *hwnd, UINT msg, intptr_t wparam, intptr_t lparam) { return 0; }
 LRESULT SendMessageW(void *hwnd, UINT msg, intptr_t wparam, intptr_t lparam) { return 0; }
 BOOL PostMessageW(void *hwnd, UINT msg, intptr_t wparam, intptr_t lparam) { return 1; }
 
@@ -26,5 +25,4 @@ BOOL ReleaseCapture(void) { return 1; }
 BOOL DestroyIcon(void *hicon) { return 1; }
 
 /* No icon resources can be read here: 0 icons extracted (callers then fall back). */
-UINT PrivateExtractIcons(const void *file, int index, int cx, int cy, void **icons, UINT *ids, UINT n, UINT flags) { return 0; }
 UINT PrivateExtractIconsW(const void *file, int index, int cx, int cy, void **icons, UINT *ids, UINT n, UINT flags) { return 0; }

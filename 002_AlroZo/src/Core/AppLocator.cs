@@ -52,7 +52,7 @@ namespace AlroZo.Core
                     : Str(b, pos + BitConverter.ToInt32(b, pos + 0x10), false) + Str(b, pos + BitConverter.ToInt32(b, pos + 0x18), false);
                 return PathUtil.Clean(path);
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException) { return null; }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is IndexOutOfRangeException) { return null; }
         }
 
         /// 以 0 结尾的字符串：Unicode 为 UTF-16，否则按系统代码页

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using static AlroZo.Core.PathUtil;
 
 namespace AlroZo.Core
 {
@@ -47,20 +48,12 @@ namespace AlroZo.Core
     /// </summary>
     internal static class JunkCleaner
     {
-        static string Env(string name)
-        {
-            var v = Environment.GetEnvironmentVariable(name);
-            return string.IsNullOrEmpty(v) ? null : v;
-        }
-
-        static string Under(string root, params string[] parts) => root == null ? null : Path.Combine(new[] { root }.Concat(parts).ToArray());
-
         /// <summary>系统盘根目录（%SystemDrive%\）</summary>
-        static string SysRoot => (Env("SystemDrive") ?? "C:") + Path.DirectorySeparatorChar;
+        static string SysRoot => Env("SystemDrive") ?? @"C:\";
 
         public static List<JunkItem> Scan(IProgress<string> progress, CancellationToken token)
         {
-            string local = Env("LOCALAPPDATA"), win = Env("windir") ?? Env("SystemRoot");
+            string local = Env("LOCALAPPDATA"), win = WinDir;
             var items = new List<JunkItem>();
 
             void Add(string key, string name, bool check, params JunkTarget[] targets)
@@ -84,16 +77,16 @@ namespace AlroZo.Core
             JunkTarget T(string dir, string pattern = "*", bool recurse = true) => new JunkTarget { Dir = dir, Pattern = pattern, Recurse = recurse };
 
             Add("temp", "临时文件", true, T(Env("TEMP")));
-            Add("wintemp", "系统临时文件", true, T(Under(win, "Temp")));
-            Add("wudownload", "Windows 更新下载的安装包", true, T(Under(win, "SoftwareDistribution", "Download")));
-            Add("delivery", "传递优化缓存", true, T(Under(win, "ServiceProfiles", "NetworkService", "AppData", "Local", "Microsoft", "Windows", "DeliveryOptimization", "Cache")));
-            Add("wer", "错误报告和崩溃转储", true, T(Under(Env("ProgramData"), "Microsoft", "Windows", "WER")),
-                T(Under(local, "Microsoft", "Windows", "WER")), T(Under(local, "CrashDumps")));
-            Add("thumbcache", "缩略图缓存", true, T(Under(local, "Microsoft", "Windows", "Explorer"), "thumbcache_*.db", false));
+            Add("wintemp", "系统临时文件", true, T(Join(win, "Temp")));
+            Add("wudownload", "Windows 更新下载的安装包", true, T(Join(win, "SoftwareDistribution", "Download")));
+            Add("delivery", "传递优化缓存", true, T(Join(win, "ServiceProfiles", "NetworkService", "AppData", "Local", "Microsoft", "Windows", "DeliveryOptimization", "Cache")));
+            Add("wer", "错误报告和崩溃转储", true, T(Join(Env("ProgramData"), "Microsoft", "Windows", "WER")),
+                T(Join(local, "Microsoft", "Windows", "WER")), T(Join(local, "CrashDumps")));
+            Add("thumbcache", "缩略图缓存", true, T(Join(local, "Microsoft", "Windows", "Explorer"), "thumbcache_*.db", false));
 
             // 浏览器缓存：每个用户配置（Default、Profile 1 …）各有一份
             var caches = new List<JunkTarget>();
-            foreach (var browser in new[] { Under(local, "Microsoft", "Edge", "User Data"), Under(local, "Google", "Chrome", "User Data") })
+            foreach (var browser in new[] { Join(local, "Microsoft", "Edge", "User Data"), Join(local, "Google", "Chrome", "User Data") })
             {
                 if (browser == null || !Directory.Exists(browser)) continue;
                 foreach (var profile in Directory.GetDirectories(browser))
@@ -102,16 +95,16 @@ namespace AlroZo.Core
             }
             Add("browser", "浏览器缓存", true, caches.ToArray());
             // 回收站里可能还有要找回的文件，默认不勾选
-            Add("recycle", "回收站", false, T(Under(SysRoot, "$Recycle.Bin")));
+            Add("recycle", "回收站", false, T(Join(SysRoot, "$Recycle.Bin")));
 
             // 只能指给用户的项目：存在时才列出
             progress?.Report("正在检查系统文件…");
             var hiber = DiskScanner.EnumerateFiles(SysRoot, "hiberfil.sys", false, token: token).FirstOrDefault();
             if (hiber != null)
                 items.Add(Describe(new JunkItem { Key = "hiberfil", Name = "休眠文件", Size = hiber.Size, Files = 1, Cleanable = false,
-                    Action = "hibernate", ActionText = "关闭休眠", OpenPath = SysRoot }, Under(SysRoot, "hiberfil.sys"), false));
+                    Action = "hibernate", ActionText = "关闭休眠", OpenPath = SysRoot }, Join(SysRoot, "hiberfil.sys"), false));
 
-            string old = Under(SysRoot, "Windows.old");
+            string old = Join(SysRoot, "Windows.old");
             if (Directory.Exists(old))
             {
                 var item = new JunkItem { Key = "winold", Name = "旧版本的 Windows", Cleanable = false,
@@ -122,7 +115,7 @@ namespace AlroZo.Core
 
             if (DiskScanner.EnumerateFiles(SysRoot, "pagefile.sys", false, token: token).Any())
                 items.Add(Describe(new JunkItem { Key = "pagefile", Name = "虚拟内存（页面文件）", Cleanable = false, NoSize = true,
-                    Action = "pagefile", ActionText = "设置", OpenPath = SysRoot }, Under(SysRoot, "pagefile.sys"), false));
+                    Action = "pagefile", ActionText = "设置", OpenPath = SysRoot }, Join(SysRoot, "pagefile.sys"), false));
             return items;
         }
 
@@ -180,22 +173,7 @@ namespace AlroZo.Core
         /// <summary>关闭休眠（同时删除 hiberfil.sys）。成功返回 null，否则返回原因。</summary>
         public static string DisableHibernate()
         {
-            try
-            {
-                var psi = new ProcessStartInfo("powercfg.exe", "/hibernate off")
-                {
-                    UseShellExecute = false, CreateNoWindow = true,
-                    RedirectStandardOutput = true, RedirectStandardError = true,
-                };
-                using (var p = Process.Start(psi))
-                {
-                    string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    if (p.ExitCode == 0) return null;
-                    output = output.Trim();
-                    return output.Length > 0 ? output : "powercfg 返回错误代码 " + p.ExitCode + "（可能需要以管理员身份运行）";
-                }
-            }
+            try { return LeftoverCleaner.Tool("powercfg.exe", "/hibernate off", out string output) == 0 ? null : output; }
             catch (Exception ex) { return ex.Message; }
         }
 

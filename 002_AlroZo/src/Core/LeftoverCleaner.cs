@@ -110,12 +110,9 @@ namespace AlroZo.Core
         {
             try
             {
-                var all = folder
-                    ? Directory.GetFiles(path, "*", System.IO.SearchOption.AllDirectories)
-                               .Concat(Directory.GetDirectories(path, "*", System.IO.SearchOption.AllDirectories).OrderByDescending(d => d.Length))
-                               .Concat(new[] { path })
-                    : new[] { path };
-                return all.ToList().Aggregate(true, (ok, f) => MoveFileEx(f, null, MOVEFILE_DELAY_UNTIL_REBOOT) && ok);
+                var all = folder && (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0 ? Tree(path).ToList() : new List<string>();
+                all.Add(path);
+                return all.Aggregate(true, (ok, f) => MoveFileEx(f, null, MOVEFILE_DELAY_UNTIL_REBOOT) && ok);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is DllNotFoundException || e is EntryPointNotFoundException)
             {
@@ -123,8 +120,19 @@ namespace AlroZo.Core
             }
         }
 
-        /// 运行 sc.exe、schtasks.exe 这类命令行工具，返回退出代码；output 是输出的最后一行
-        static int Tool(string exe, string args, out string output)
+        /// 文件夹里的全部文件和文件夹，下级在前；联接点只算它本身，不进入（免得登记到别处的文件）
+        static IEnumerable<string> Tree(string dir)
+        {
+            foreach (var e in new DirectoryInfo(dir).GetFileSystemInfos())
+            {
+                if (e is DirectoryInfo d && (d.Attributes & FileAttributes.ReparsePoint) == 0)
+                    foreach (var f in Tree(d.FullName)) yield return f;
+                yield return e.FullName;
+            }
+        }
+
+        /// <summary>运行 sc.exe、schtasks.exe、powercfg.exe 这类命令行工具，返回退出代码；output 是输出的最后一行。</summary>
+        internal static int Tool(string exe, string args, out string output)
         {
             var psi = new ProcessStartInfo(exe, args)
             {

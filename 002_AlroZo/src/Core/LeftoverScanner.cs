@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using AlroZo.Models;
 using Microsoft.Win32;
+using static AlroZo.Core.PathUtil;
 
 namespace AlroZo.Core
 {
@@ -39,9 +40,11 @@ namespace AlroZo.Core
             // 与其他程序的目录互相包含，或名字像另一个程序的，都可能是共用的
             bool Shared(string path) => other.Any(o => o.Dirs.Any(d => PathUtil.IsSameOrUnder(d, path) || PathUtil.IsSameOrUnder(path, d))
                                                        || o.Names.Contains(Norm(Leaf(path))));
+            // 命令运行的程序也在其他程序的目录里
+            bool OtherRuns(string command) => other.Any(o => InDirs(command, o.Dirs));
             void AddPath(string path, LeftoverKind kind, string reason, bool shared)
             {
-                if (path == null || SafetyGuard.IsProtectedPath(path) || SafetyGuard.IsInstallRoot(path)) return;
+                if (path == null || SafetyGuard.IsProtectedPath(path)) return;
                 items.Add(new LeftoverItem { Kind = kind, Path = path, Reason = reason, Owner = app, Recommended = !shared && !Shared(path) });
             }
 
@@ -75,7 +78,8 @@ namespace AlroZo.Core
                 {
                     string target = AppLocator.ShortcutTarget(lnk);
                     if (names.Contains(Norm(Path.GetFileNameWithoutExtension(lnk))) || target != null && dirs.Any(d => PathUtil.IsSameOrUnder(target, d)))
-                        AddPath(lnk, LeftoverKind.File, isMenu ? "开始菜单快捷方式" : "桌面快捷方式", false);
+                        AddPath(lnk, LeftoverKind.File, isMenu ? "开始菜单快捷方式" : "桌面快捷方式",
+                                target != null && other.Any(o => o.Dirs.Any(d => PathUtil.IsSameOrUnder(target, d))));
                 }
             }
 
@@ -108,9 +112,12 @@ namespace AlroZo.Core
                 Read(hive, key, k =>
                 {
                     foreach (var v in k.GetValueNames())
-                        if (InDirs(Convert.ToString(k.GetValue(v)), dirs))
+                    {
+                        string cmd = Convert.ToString(k.GetValue(v));
+                        if (InDirs(cmd, dirs))
                             items.Add(new LeftoverItem { Kind = LeftoverKind.RegistryValue, Hive = hive, KeyPath = key, ValueName = v,
-                                Path = RegistryUtil.FullPath(hive, key) + "\\" + v, Reason = "开机启动项", Owner = app, Recommended = true });
+                                Path = RegistryUtil.FullPath(hive, key) + "\\" + v, Reason = "开机启动项", Owner = app, Recommended = !OtherRuns(cmd) });
+                    }
                 });
 
             // ---- 服务
@@ -123,24 +130,23 @@ namespace AlroZo.Core
                     if (image.StartsWith(@"\??\")) image = image.Substring(4);
                     if (!InDirs(image, dirs)) return;
                     string shown = Convert.ToString(k.GetValue("DisplayName"));
-                    items.Add(new LeftoverItem { Kind = LeftoverKind.Service, Path = svc, Owner = app, Recommended = true,
+                    items.Add(new LeftoverItem { Kind = LeftoverKind.Service, Path = svc, Owner = app, Recommended = !OtherRuns(image),
                         Reason = "程序目录中的服务" + (shown.Length > 0 && shown[0] != '@' ? "：" + shown : "") });
                 });
 
             // ---- 计划任务：%windir%\System32\Tasks 下每个文件是一个任务（XML）；32 位进程经 Sysnative 看到真正的 System32
-            string tasks = Combine(Env("windir", Environment.SpecialFolder.Windows),
-                                   Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "Tasks");
-            if (tasks != null)
-                foreach (var f in PathUtil.EnumerateFilesSafe(tasks, "*", 8))
-                {
-                    string xml;
-                    try { xml = File.ReadAllText(f); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { continue; }
-                    if (!Regex.Matches(xml, @"<Command>(.*?)</Command>", RegexOptions.Singleline).Cast<Match>()
-                              .Any(m => InDirs(WebUtility.HtmlDecode(m.Groups[1].Value.Trim()), dirs))) continue;
-                    string name = "\\" + f.Substring(tasks.Length).TrimStart('\\', '/').Replace('/', '\\');
-                    items.Add(new LeftoverItem { Kind = LeftoverKind.ScheduledTask, Name = name, Path = name, Owner = app,
-                                                 Recommended = true, Reason = "运行程序目录中的文件" });
-                }
+            string tasks = Join(WinDir, Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "Tasks");
+            foreach (var f in PathUtil.EnumerateFilesSafe(tasks, "*", 8))
+            {
+                string xml;
+                try { xml = File.ReadAllText(f); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { continue; }
+                var cmds = Regex.Matches(xml, @"<Command>(.*?)</Command>", RegexOptions.Singleline).Cast<Match>()
+                                .Select(m => WebUtility.HtmlDecode(m.Groups[1].Value.Trim())).ToList();
+                if (!cmds.Any(c => InDirs(c, dirs))) continue;
+                string name = "\\" + f.Substring(tasks.Length).TrimStart('\\', '/').Replace('/', '\\');
+                items.Add(new LeftoverItem { Kind = LeftoverKind.ScheduledTask, Name = name, Path = name, Owner = app,
+                                             Recommended = !cmds.Any(OtherRuns), Reason = "运行程序目录中的文件" });
+            }
 
             // 去重：同一项只留一次；已列出的文件夹之下的不再单列，除非那个文件夹不默认勾选而它默认勾选
             var result = new List<LeftoverItem>();
@@ -221,31 +227,13 @@ namespace AlroZo.Core
         /// 开始菜单的“程序”文件夹（isMenu）和桌面
         static IEnumerable<(string Dir, bool IsMenu)> ShortcutRoots()
         {
-            var menu = new[] { Combine(Env("APPDATA", Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs"),
-                               Combine(Env("ProgramData", Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "Start Menu", "Programs") };
+            var menu = new[] { Join(Env("APPDATA", Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs"),
+                               Join(Env("ProgramData", Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "Start Menu", "Programs") };
             var desk = new[] { PathUtil.Clean(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),
                                PathUtil.Clean(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)),
-                               Combine(Env("PUBLIC", Environment.SpecialFolder.CommonDocuments), "Desktop") };
+                               Join(Env("PUBLIC", Environment.SpecialFolder.CommonDocuments), "Desktop") };
             return menu.Select(d => (d, true)).Concat(desk.Select(d => (d, false)))
                        .Where(r => r.Item1 != null).GroupBy(r => r.Item1, StringComparer.OrdinalIgnoreCase).Select(g => g.First());
-        }
-
-        /// Windows 位置：先看环境变量，没有时取系统登记的特殊文件夹
-        static string Env(string name, Environment.SpecialFolder fallback)
-            => PathUtil.Clean(Environment.GetEnvironmentVariable(name)) ?? PathUtil.Clean(Environment.GetFolderPath(fallback));
-
-        static string Combine(string dir, params string[] parts) => dir == null ? null : Path.Combine(new[] { dir }.Concat(parts).ToArray());
-
-        static string Leaf(string path)
-        {
-            path = path?.TrimEnd('\\', '/');
-            return path?.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-        }
-
-        static string Parent(string path)
-        {
-            int i = path?.LastIndexOfAny(new[] { '\\', '/' }) ?? -1;
-            return i <= 0 ? null : path.Substring(0, i);
         }
 
         static List<string> SubDirs(string dir)

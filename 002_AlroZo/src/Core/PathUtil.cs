@@ -111,7 +111,35 @@ namespace AlroZo.Core
             return name;
         }
 
-        static string WinDir => Clean(Environment.GetEnvironmentVariable("windir") ?? Environment.GetEnvironmentVariable("SystemRoot")) ?? @"C:\Windows";
+        /// <summary>Windows 文件夹：%windir%，没有时 %SystemRoot%，再没有时 C:\Windows。</summary>
+        internal static string WinDir => Env("windir") ?? Env("SystemRoot") ?? @"C:\Windows";
+
+        /// <summary>Windows 位置：先看环境变量，没有时取系统登记的特殊文件夹（给了的话）。整理过，都没有时为 null。</summary>
+        internal static string Env(string name, Environment.SpecialFolder? fallback = null)
+            => Clean(Environment.GetEnvironmentVariable(name)) ?? (fallback == null ? null : Clean(Environment.GetFolderPath(fallback.Value)));
+
+        /// <summary>dir 下的 names（可含 \），分隔符跟随 dir 的写法；dir 为 null 时为 null。</summary>
+        internal static string Join(string dir, params string[] names)
+        {
+            if (dir == null) return null;
+            string rest = string.Join(@"\", names);
+            return dir.StartsWith("/") ? Clean(dir.TrimEnd('/') + "/" + rest.Replace('\\', '/')) : Clean(dir.TrimEnd('\\') + @"\" + rest);
+        }
+
+        /// <summary>上一级目录（整理过），没有时为 null。</summary>
+        internal static string Parent(string path)
+        {
+            if (path == null) return null;
+            int i = path.TrimEnd('\\', '/').LastIndexOfAny(new[] { '\\', '/' });
+            return i < 0 ? null : Clean(path.Substring(0, Math.Max(i, 1)));
+        }
+
+        /// <summary>路径的最后一段（文件或文件夹名）。</summary>
+        internal static string Leaf(string path)
+        {
+            path = path?.TrimEnd('\\', '/');
+            return path?.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+        }
 
         /// <summary>
         /// 解析 "路径,图标序号" 形式的图标位置（路径可带引号，序号可为负的资源 ID）。

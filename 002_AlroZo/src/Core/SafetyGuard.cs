@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static AlroZo.Core.PathUtil;
 
 namespace AlroZo.Core
 {
@@ -38,11 +39,8 @@ namespace AlroZo.Core
 
         // ---------------------------------------------------------------
 
-        static string Env(string name) => PathUtil.Clean(Environment.GetEnvironmentVariable(name));
-
-        static string WinDir => Env("windir") ?? Env("SystemRoot") ?? @"C:\Windows";
         static string ProgramFiles => Env("ProgramW6432") ?? Env("ProgramFiles") ?? Join(Drive(WinDir), "Program Files");
-        static string Profile => Env("USERPROFILE") ?? PathUtil.Clean(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        static string Profile => Env("USERPROFILE", Environment.SpecialFolder.UserProfile);
 
         static IEnumerable<string> BroadFolders()
         {
@@ -95,19 +93,5 @@ namespace AlroZo.Core
         }
 
         static string Drive(string path) => path != null && path.Length >= 2 && path[1] == ':' ? path.Substring(0, 2) + @"\" : (path?.StartsWith("/") == true ? "/" : @"C:\");
-
-        static string Join(string dir, string name)
-        {
-            if (dir == null) return null;
-            bool unix = dir.StartsWith("/");
-            return PathUtil.Clean(dir.TrimEnd('\\', '/') + (unix ? "/" + name.Replace('\\', '/') : @"\" + name));
-        }
-
-        static string Parent(string path)
-        {
-            if (path == null) return null;
-            int i = path.TrimEnd('\\', '/').LastIndexOfAny(new[] { '\\', '/' });
-            return i < 0 ? null : PathUtil.Clean(path.Substring(0, Math.Max(i, 1)));
-        }
     }
 }

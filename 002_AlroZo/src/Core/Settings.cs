@@ -38,15 +38,11 @@ namespace AlroZo.Core
         {
             get
             {
-                string local = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-                if (string.IsNullOrEmpty(local)) local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string dir = Path.Combine(local, "AlroZo");
+                string dir = Path.Combine(PathUtil.Env("LOCALAPPDATA", Environment.SpecialFolder.LocalApplicationData) ?? "", "AlroZo");
                 Directory.CreateDirectory(dir);
                 return dir;
             }
         }
-
-        static string FilePath => Path.Combine(DataDir, "settings.json");
 
         /// <summary>修改设置：应用 change、保存，再通知 Changed(name)。</summary>
         public static void Set(string name, Action<Settings> change)
@@ -54,7 +50,7 @@ namespace AlroZo.Core
             lock (sync)
             {
                 change(Current);
-                try { File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(current), new UTF8Encoding(false)); }
+                try { WriteJson("settings.json", current); }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { /* 保存失败时本次运行仍按新值 */ }
             }
             Changed?.Invoke(name);
@@ -66,15 +62,20 @@ namespace AlroZo.Core
             lock (sync) current = Load();
         }
 
-        static Settings Load()
+        static Settings Load() => ReadJson<Settings>("settings.json") ?? new Settings();
+
+        /// <summary>读数据目录里的 JSON 文件；不存在或损坏时为 null。</summary>
+        internal static T ReadJson<T>(string file) where T : class
         {
-            try
-            {
-                if (File.Exists(FilePath))
-                    return new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath, Encoding.UTF8)) ?? new Settings();
-            }
-            catch (Exception) { /* 文件损坏：用默认值 */ }
-            return new Settings();
+            string path = Path.Combine(DataDir, file);
+            try { return File.Exists(path) ? Json.Deserialize<T>(File.ReadAllText(path, Encoding.UTF8)) : null; }
+            catch (Exception) { return null; }
         }
+
+        /// <summary>写数据目录里的 JSON 文件（UTF-8，无 BOM）。</summary>
+        internal static void WriteJson(string file, object value)
+            => File.WriteAllText(Path.Combine(DataDir, file), Json.Serialize(value), new UTF8Encoding(false));
+
+        static JavaScriptSerializer Json => new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     }
 }

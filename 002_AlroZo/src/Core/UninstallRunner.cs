@@ -45,8 +45,10 @@ namespace AlroZo.Core
                     if (ct.IsCancellationRequested) return UninstallOutcome.Skipped;
 
             // 再等转交出去的进程：运行在程序目录里、或与卸载程序同名的，且是这次启动之后才出现的
+            // （msiexec 不算同名：Windows Installer 服务本身就叫 msiexec，卸载完还会留一阵）
             var dirs = LeftoverScanner.AppDirs(app);
-            string name = Path.GetFileNameWithoutExtension(Leaf(exe));
+            string name = Path.GetFileNameWithoutExtension(PathUtil.Leaf(exe));
+            if (name.Equals("msiexec", StringComparison.OrdinalIgnoreCase)) name = null;
             while (HandedOver(dirs, name, launched))
                 if (ct.WaitHandle.WaitOne(500)) return UninstallOutcome.Skipped;
             return UninstallOutcome.Completed;
@@ -65,7 +67,7 @@ namespace AlroZo.Core
 
         static string Detect(string exe)
         {
-            if (Regex.IsMatch(Leaf(exe), @"^unins\d{3}\.exe$", RegexOptions.IgnoreCase)) return Inno;
+            if (Regex.IsMatch(PathUtil.Leaf(exe), @"^unins\d{3}\.exe$", RegexOptions.IgnoreCase)) return Inno;
             try
             {
                 // 只看文件开头 4 MB：标记在程序头部的资源和数据里
@@ -116,7 +118,5 @@ namespace AlroZo.Core
                 }
             return false;
         }
-
-        static string Leaf(string path) => path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
     }
 }

@@ -20,16 +20,11 @@ namespace AlroZo.Models
         public DateTime? LastUsed;
         public bool UsageScanned;
 
-        /// <summary>卸载命令指向的程序已经不存在（msiexec 的卸载不算）。</summary>
-        public bool UninstallerMissing
-        {
-            get
-            {
-                if (IsMsi) return false;
-                if (string.IsNullOrWhiteSpace(UninstallString)) return true;
-                return PathUtil.SplitCommand(UninstallString, out string exe, out _) && !File.Exists(exe);
-            }
-        }
+        bool? uninstallerMissing;
+
+        /// <summary>卸载命令指向的程序已经不存在（msiexec 的卸载不算）；第一次读取时定下，卸载程序运行时删掉自己也不改变它。</summary>
+        public bool UninstallerMissing => uninstallerMissing ?? (bool)(uninstallerMissing = !IsMsi
+            && (string.IsNullOrWhiteSpace(UninstallString) || PathUtil.SplitCommand(UninstallString, out string exe, out _) && !File.Exists(exe)));
 
         /// <summary>卸载程序、安装目录和图标都已不存在：只剩注册表里的卸载信息。</summary>
         public bool IsOrphan
@@ -48,7 +43,5 @@ namespace AlroZo.Models
 
         /// <summary>在注册表编辑器里显示的完整路径。</summary>
         public string RegistryDisplayPath => RegistryUtil.FullPath(Hive, KeyPath);
-
-        public override string ToString() => Name;
     }
 }
