@@ -54,4 +54,8 @@ else exe=$root/002_AlroZo/bin/Debug/net48/AlroZo.exe; fi
 # "Prefetch" (last-use times) resolves against the working folder: start in %windir%.
 cd "$windir"
 set -- env "ProgramFiles(x86)=$C/Program Files (x86)" "CommonProgramFiles(x86)=$C/Program Files (x86)/Common Files" mono "$exe" "$@"
-if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s "-screen 0 1600x1000x24" "$@"; else exec "$@"; fi
+# On Xvfb a window manager (openbox, when installed) gives Mono an active window, which the update and
+# notice pop-ups wait for.
+if [ -z "$DISPLAY" ]; then
+  exec xvfb-run -a -s "-screen 0 1600x1000x24" sh -c '! command -v openbox >/dev/null || openbox & exec "$@"' sh "$@"
+else exec "$@"; fi

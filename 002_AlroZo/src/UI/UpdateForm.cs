@@ -43,12 +43,15 @@ namespace AlroZo.UI
             try { info = await Updater.CheckAsync(CancellationToken.None); }
             catch (Exception ex)
             {
-                Ui.Error(owner, "检查更新失败：" + Diag.Reason(ex));
+                Ui.Error(owner, "检查更新失败：" + Why(ex));
                 return null;
             }
             if (info == null) Ui.Info(owner, "已是最新版本（v" + Updater.Current + "）。");
             return info;
         }
+
+        /// Updater 的 InvalidDataException 带着写给用户的原因，其余异常换成一句人话。
+        static string Why(Exception ex) => ex is System.IO.InvalidDataException ? ex.Message : Diag.Reason(ex);
 
         UpdateForm(UpdateInfo info)
         {
@@ -131,7 +134,7 @@ namespace AlroZo.UI
                 update.Enabled = true;
                 update.Text = "重试";
                 later.Text = "以后再说";
-                SetStatus("更新失败：" + Diag.Reason(ex), -1, true);
+                SetStatus("更新失败：" + Why(ex), -1, true);
             }
         }
 
