@@ -8,7 +8,7 @@ using AlroZo.Core;
 namespace AlroZo.UI
 {
     /// <summary>关于轻卸：名称、版本、安装版还是免安装版、更新站点。</summary>
-    internal sealed class AboutForm : Form
+    internal sealed class AboutForm : DialogForm
     {
         readonly Bitmap logo = IconLoader.FromFile(Application.ExecutablePath, 0, Ui.S(64));
         readonly LinkLabel site = new LinkLabel { Text = Updater.Site, AutoSize = true };
@@ -16,18 +16,8 @@ namespace AlroZo.UI
 
         int W => Ui.S(400);
 
-        public AboutForm()
+        public AboutForm() : base("关于轻卸")
         {
-            Text = "关于轻卸";
-            Font = Ui.Font;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = Ui.PageBg;
-            DoubleBuffered = true;
-            Ui.StyleTitleBar(this, Ui.PageBg);
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             site.LinkColor = site.ActiveLinkColor = Ui.Accent;
             site.LinkBehavior = LinkBehavior.HoverUnderline;

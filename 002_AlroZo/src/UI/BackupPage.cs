@@ -12,18 +12,11 @@ namespace AlroZo.UI
     /// <summary>
     /// 备份与恢复：清理残留前自动备份的注册表项，每次清理一个文件，可以还原、删除或在资源管理器中查看。
     /// </summary>
-    internal sealed class BackupPage : Panel
+    internal sealed class BackupPage : RowListPage
     {
-        readonly Label subtitle = new Label();
-        readonly RowList list = new RowList(Ui.S(64));
-        readonly RowPills pills;
-        readonly Panel listHolder, emptyHolder;
-
-        public BackupPage()
+        public BackupPage() : base(2, it => new[] { "还原", "删除" },
+            new EmptyState { Glyph = "\uEA18", Title = "还没有备份", Description = "清理残留时，注册表项会在删除前自动备份到这里，随时可以还原" })
         {
-            BackColor = Ui.PageBg;
-            Padding = PageParts.PagePadding;
-
             var open = Ui.MakeButton("打开备份文件夹", false, "\uE838");
             open.Click += (s, e) =>
             {
@@ -35,18 +28,8 @@ namespace AlroZo.UI
             list.Columns.Add("大小", Ui.S(110));
             list.Columns.Add("操作", Ui.S(170));
             list.PaintCell = PaintCell;
-            pills = new RowPills(list, 2, it => new[] { "还原", "删除" });
             pills.Clicked += (it, i) => { if (i == 0) Restore((FileInfo)it.Tag); else Delete((FileInfo)it.Tag); };
             list.DoubleClick += (s, e) => { if (list.SelectedItems.Count > 0) Ui.OpenFolder(((FileInfo)list.SelectedItems[0].Tag).FullName, true); };
-
-            listHolder = PageParts.Wrap(list);
-            emptyHolder = PageParts.Wrap(new EmptyState
-            {
-                Glyph = "\uEA18", Title = "还没有备份",
-                Description = "清理残留时，注册表项会在删除前自动备份到这里，随时可以还原",
-            });
-            Controls.Add(listHolder);
-            Controls.Add(emptyHolder);
             Controls.Add(PageParts.Header("备份与恢复", subtitle, open));
         }
 
@@ -56,20 +39,12 @@ namespace AlroZo.UI
             List<FileInfo> files = dir.Exists ? dir.GetFiles().OrderByDescending(f => f.LastWriteTime).ToList() : new List<FileInfo>();
             subtitle.Text = files.Count == 0 ? "清理残留前会自动备份注册表项，备份会出现在这里"
                 : $"共 {files.Count} 份备份，合计 {PathUtil.FormatSize(files.Sum(f => f.Length))}；还原会把备份里的注册表项写回注册表";
-            list.BeginUpdate();
-            list.Items.Clear();
-            list.ResetHot();
-            pills.Reset();
-            foreach (var f in files)
+            Fill(files.Select(f =>
             {
                 var it = list.NewItem(f.Name, f);
                 it.ToolTipText = f.FullName;
-                list.Items.Add(it);
-            }
-            list.EndUpdate();
-            list.FitColumns();
-            listHolder.Visible = files.Count > 0;
-            emptyHolder.Visible = files.Count == 0;
+                return it;
+            }));
         }
 
         void Restore(FileInfo f)
@@ -104,11 +79,10 @@ namespace AlroZo.UI
                     TextRenderer.DrawText(g, "\uEA18", icon, tile, Ui.Accent, Ui.Center);
                 int tx = tile.Right + Ui.S(12);
                 RowList.DrawTwoLines(g, new Rectangle(tx, cell.Y, Math.Max(0, cell.Right - tx - Ui.S(8)), cell.Height),
-                    f.Name, "备份于 " + PageParts.Day(f.LastWriteTime) + " " + f.LastWriteTime.ToString("HH:mm"), Ui.Text, Ui.Muted);
+                    f.Name, "备份于 " + Stamp(f.LastWriteTime), Ui.Text, Ui.Muted);
             }
             else if (col == 1)
-                TextRenderer.DrawText(g, PathUtil.FormatSize(f.Length), Ui.Font, new Rectangle(cell.X, cell.Y, cell.Width - Ui.S(16), cell.Height), Ui.Text,
-                    TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                RowList.DrawSize(g, f.Length, Ui.Font, cell, Ui.S(16));
             else pills.Paint(g, item, cell);
         }
     }

@@ -4,16 +4,13 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
-using AlroZo.Core;
 using AlroZo.Models;
 
 namespace AlroZo.UI
 {
     /// <summary>批量卸载前的确认：要卸载的程序、是否静默卸载。</summary>
-    internal sealed class BatchConfirmForm : Form
+    internal sealed class BatchConfirmForm : DialogForm
     {
-        const TextFormatFlags Plain = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
-
         readonly List<InstalledApp> apps;
         readonly Func<InstalledApp, Bitmap> iconOf;
         readonly HashSet<InstalledApp> quiet;
@@ -26,21 +23,11 @@ namespace AlroZo.UI
         int W => Ui.S(560);
         int Pad => Ui.S(28);
 
-        public BatchConfirmForm(List<InstalledApp> apps, Func<InstalledApp, Bitmap> iconOf)
+        public BatchConfirmForm(List<InstalledApp> apps, Func<InstalledApp, Bitmap> iconOf) : base("批量卸载")
         {
             this.apps = apps;
             this.iconOf = iconOf;
             quiet = new HashSet<InstalledApp>(apps.Where(a => !a.UninstallerMissing && a.CanUninstallSilently));
-            Text = "批量卸载";
-            Font = Ui.Font;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = Ui.PageBg;
-            DoubleBuffered = true;
-            Ui.StyleTitleBar(this, Ui.PageBg);
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             list.Columns.Add("程序", Ui.S(380));
             list.Columns.Add("大小", Ui.S(100));
@@ -86,9 +73,7 @@ namespace AlroZo.UI
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (col == 1)
             {
-                TextRenderer.DrawText(g, app.SizeBytes > 0 ? PathUtil.FormatSize(app.SizeBytes) : "—", Ui.Font,
-                    new Rectangle(cell.X, cell.Y, cell.Width - Ui.S(12), cell.Height), app.SizeBytes > 0 ? Ui.Text : Ui.Faint,
-                    Plain | TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
+                RowList.DrawSize(g, app.SizeBytes, Ui.Font, cell, Ui.S(12));
                 return;
             }
             int tile = Ui.S(40), px = Ui.S(32);
@@ -111,19 +96,8 @@ namespace AlroZo.UI
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            var g = e.Graphics;
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            int d = Ui.S(44);
-            var icon = new Rectangle(Pad, Ui.S(24), d, d);
-            using (var p = Ui.RoundRect(icon, Ui.S(12)))
-            using (var b = new SolidBrush(Ui.DangerSoft)) g.FillPath(b, p);
-            using (var f = Ui.IconFont(15f))
-                TextRenderer.DrawText(g, "\uE74D", f, icon, Ui.Danger, Ui.Center);
-            int tx = icon.Right + Ui.S(14);
-            using (var f = new Font(Ui.Font.FontFamily, 14f, FontStyle.Bold))
-                TextRenderer.DrawText(g, "批量卸载 " + apps.Count + " 个程序", f, new Point(tx, Ui.S(22)), Ui.Text, Plain);
-            TextRenderer.DrawText(g, "依次运行每个程序的卸载程序，全部结束后统一扫描残留", Ui.Font,
-                new Rectangle(tx, Ui.S(50), W - tx - Pad, Ui.S(22)), Ui.Muted, Plain | TextFormatFlags.EndEllipsis);
+            DialogParts.PaintHeader(e.Graphics, W, Ui.DangerSoft, "\uE74D", Ui.Danger,
+                "批量卸载 " + apps.Count + " 个程序", "依次运行每个程序的卸载程序，全部结束后统一扫描残留");
         }
     }
 }

@@ -19,6 +19,7 @@ namespace AlroZo.UI
         readonly ModernButton btnForce = Ui.MakeButton("强制删除", false, "\uE7BA");
         readonly ModernButton btnBatch = Ui.MakeButton("批量卸载", true, "\uE74D");
         readonly ModernButton btnClear = Ui.MakeButton("取消选择", false, "\uE711");
+        readonly Font bold = new Font(Ui.Font, FontStyle.Bold);
         Bitmap icon;
         Func<InstalledApp, Bitmap> iconOf;
 
@@ -43,7 +44,7 @@ namespace AlroZo.UI
                 b.Visible = false;
                 Controls.Add(b);
             }
-            btnUninstall.Font = btnBatch.Font = new Font(Ui.Font, FontStyle.Bold);
+            btnUninstall.Font = btnBatch.Font = bold;
             btnUninstall.Click += (s, e) => UninstallRequested?.Invoke(false);
             btnForce.Click += (s, e) => UninstallRequested?.Invoke(true);
             btnBatch.Click += (s, e) => BatchRequested?.Invoke();
@@ -144,7 +145,7 @@ namespace AlroZo.UI
                 new Rectangle(tx, y + Ui.S(46), tw, Ui.S(18)), Ui.Muted, Line);
             y += tile + Ui.S(18);
 
-            var region = g.Clip;
+            var state = g.Save();
             g.SetClip(new Rectangle(0, 0, Width, Math.Max(0, ButtonsTop)));
             if (app.UninstallerMissing)
             {
@@ -167,7 +168,7 @@ namespace AlroZo.UI
             y = Field(g, y, "安装位置", app.InstallLocation ?? "未知");
             y = Field(g, y, "卸载命令", string.IsNullOrEmpty(app.UninstallString) ? "无" : app.UninstallString);
             Field(g, y, "注册表", app.RegistryDisplayPath);
-            g.Clip = region;
+            g.Restore(state);
         }
 
         int Pair(Graphics g, int y, int half, string l1, string v1, string l2, string v2, Color? c2 = null)
@@ -224,6 +225,13 @@ namespace AlroZo.UI
             }
             if (shown < Batch.Count && fit > 0)
                 TextRenderer.DrawText(g, $"…… 等 {Batch.Count - shown} 个", Ui.SmallFont, new Rectangle(Pad, y, w, rowH), Ui.Muted, Line | TextFormatFlags.VerticalCenter);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // After the buttons that use the bold font are gone.
+            base.Dispose(disposing);
+            if (disposing) { icon?.Dispose(); bold.Dispose(); }
         }
     }
 }

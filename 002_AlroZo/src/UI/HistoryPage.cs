@@ -14,35 +14,19 @@ namespace AlroZo.UI
     /// 卸载历史：每次卸载（或强制删除）记一条，最新的在最上面。
     /// 清理时备份过注册表的记录可以撤销——把那份备份写回注册表。
     /// </summary>
-    internal sealed class HistoryPage : Panel
+    internal sealed class HistoryPage : RowListPage
     {
-        readonly Label subtitle = new Label();
-        readonly RowList list = new RowList(Ui.S(64));
-        readonly RowPills pills;
-        readonly Panel listHolder, emptyHolder;
         List<HistoryEntry> entries = new List<HistoryEntry>();
 
-        public HistoryPage()
+        public HistoryPage() : base(3, it => CanUndo((HistoryEntry)it.Tag) ? new[] { "撤销" } : new string[0],
+            new EmptyState { Glyph = "\uE81C", Title = "还没有卸载记录", Description = "用轻卸卸载程序、清理残留后，每一次的结果都会记在这里" })
         {
-            BackColor = Ui.PageBg;
-            Padding = PageParts.PagePadding;
-
             list.Columns.Add("程序", Ui.S(300));
             list.Columns.Add("结果", Ui.S(330));
             list.Columns.Add("释放空间", Ui.S(110));
             list.Columns.Add("操作", Ui.S(100));
             list.PaintCell = PaintCell;
-            pills = new RowPills(list, 3, it => CanUndo((HistoryEntry)it.Tag) ? new[] { "撤销" } : new string[0]);
             pills.Clicked += (it, i) => UndoClicked((HistoryEntry)it.Tag);
-
-            listHolder = PageParts.Wrap(list);
-            emptyHolder = PageParts.Wrap(new EmptyState
-            {
-                Glyph = "\uE81C", Title = "还没有卸载记录",
-                Description = "用轻卸卸载程序、清理残留后，每一次的结果都会记在这里",
-            });
-            Controls.Add(listHolder);
-            Controls.Add(emptyHolder);
             Controls.Add(PageParts.Header("卸载历史", subtitle));
         }
 
@@ -52,15 +36,7 @@ namespace AlroZo.UI
             long freed = entries.Sum(h => h.FreedBytes);
             subtitle.Text = entries.Count == 0 ? "卸载并清理残留后，记录会出现在这里"
                 : $"共 {entries.Count} 条记录，累计释放 {PathUtil.FormatSize(freed)}；带备份的记录可以撤销，恢复当时删除的注册表项";
-            list.BeginUpdate();
-            list.Items.Clear();
-            list.ResetHot();
-            pills.Reset();
-            foreach (var e in entries) list.Items.Add(list.NewItem(e.Name, e));
-            list.EndUpdate();
-            list.FitColumns();
-            listHolder.Visible = entries.Count > 0;
-            emptyHolder.Visible = entries.Count == 0;
+            Fill(entries.Select(e => list.NewItem(e.Name, e)));
         }
 
         /// <summary>备份文件还在，才能撤销。</summary>
@@ -103,8 +79,7 @@ namespace AlroZo.UI
                 case 0:
                     var av = new Rectangle(cell.X + Ui.S(14), mid - Ui.S(20), Ui.S(40), Ui.S(40));
                     PageParts.DrawAvatar(g, av, e.Name);
-                    string sub = PageParts.Day(e.Time) + " " + e.Time.ToString("HH:mm")
-                        + (string.IsNullOrEmpty(e.Publisher) ? "" : "  ·  " + e.Publisher);
+                    string sub = Stamp(e.Time) + (string.IsNullOrEmpty(e.Publisher) ? "" : "  ·  " + e.Publisher);
                     int tx = av.Right + Ui.S(12);
                     RowList.DrawTwoLines(g, new Rectangle(tx, cell.Y, Math.Max(0, cell.Right - tx - Ui.S(8)), cell.Height),
                         e.Name, sub, Ui.Text, Ui.Muted);
@@ -124,15 +99,52 @@ namespace AlroZo.UI
                     break;
                 case 2:
                     using (var bold = new Font(Ui.ItemFont, FontStyle.Bold))
-                        TextRenderer.DrawText(g, e.FreedBytes > 0 ? PathUtil.FormatSize(e.FreedBytes) : "—", bold,
-                            new Rectangle(cell.X, cell.Y, cell.Width - Ui.S(16), cell.Height), e.FreedBytes > 0 ? Ui.Text : Ui.Faint,
-                            TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                        RowList.DrawSize(g, e.FreedBytes, bold, cell, Ui.S(16));
                     break;
                 case 3:
                     pills.Paint(g, item, cell);
                     break;
             }
         }
+    }
+
+    /// <summary>
+    /// 历史页和备份页共用的骨架：页头（由子类加上）、带行内按钮的列表，没有行时换成空状态。
+    /// </summary>
+    internal abstract class RowListPage : Panel
+    {
+        protected readonly Label subtitle = new Label();
+        protected readonly RowList list = new RowList(Ui.S(64));
+        protected readonly RowPills pills;
+        readonly Panel listHolder, emptyHolder;
+
+        protected RowListPage(int pillColumn, Func<ListViewItem, string[]> pillLabels, EmptyState empty)
+        {
+            BackColor = Ui.PageBg;
+            Padding = PageParts.PagePadding;
+            pills = new RowPills(list, pillColumn, pillLabels);
+            listHolder = PageParts.Wrap(list);
+            emptyHolder = PageParts.Wrap(empty);
+            Controls.Add(listHolder);
+            Controls.Add(emptyHolder);
+        }
+
+        /// <summary>换上新的一组行。</summary>
+        protected void Fill(IEnumerable<ListViewItem> items)
+        {
+            list.BeginUpdate();
+            list.Items.Clear();
+            list.ResetHot();
+            pills.Reset();
+            foreach (var it in items) list.Items.Add(it);
+            list.EndUpdate();
+            list.FitColumns();
+            listHolder.Visible = list.Items.Count > 0;
+            emptyHolder.Visible = list.Items.Count == 0;
+        }
+
+        /// <summary>“今天 14:05”这样的时间。</summary>
+        protected static string Stamp(DateTime t) => PageParts.Day(t) + " " + t.ToString("HH:mm");
     }
 
     /// <summary>

@@ -245,5 +245,12 @@ namespace AlroZo.UI
                 TextRenderer.DrawText(g, "\uE81C", f, new Rectangle(cx, cy, Ui.S(16), Ui.S(22)), Ui.Muted, Line);
             TextRenderer.DrawText(g, historySummary, Ui.SmallFont, new Rectangle(cx + Ui.S(22), cy, cw - Ui.S(22), Ui.S(22)), Ui.Muted, Line);
         }
+
+        // The logo handed to the constructor belongs to the panel.
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) { logo?.Dispose(); tip.Dispose(); }
+            base.Dispose(disposing);
+        }
     }
 }

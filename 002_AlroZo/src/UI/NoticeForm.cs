@@ -8,14 +8,12 @@ using AlroZo.Core;
 namespace AlroZo.UI
 {
     /// <summary>公告弹窗：弹窗公告第一次出现时显示一次。</summary>
-    internal class NoticeForm : Form
+    internal class NoticeForm : DialogForm
     {
-        const TextFormatFlags Plain = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
-
         protected readonly Notice notice;
         readonly string heading;
         readonly List<ModernButton> buttons = new List<ModernButton>();
-        readonly CardPanel card = new CardPanel { Padding = new Padding(Ui.S(14), Ui.S(12), Ui.S(6), Ui.S(12)) };
+        readonly CardPanel card;
         readonly LinkLabel more = new LinkLabel { Text = "查看详情", AutoSize = true };
         readonly bool hasUrl;
 
@@ -27,33 +25,12 @@ namespace AlroZo.UI
             using (var f = new NoticeForm(notice, "公告")) f.ShowDialog(owner);
         }
 
-        protected NoticeForm(Notice notice, string heading)
+        protected NoticeForm(Notice notice, string heading) : base(heading)
         {
             this.notice = notice;
             this.heading = heading;
-            Text = heading;
-            Font = Ui.Font;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = Ui.PageBg;
-            DoubleBuffered = true;
-            Ui.StyleTitleBar(this, Ui.PageBg);
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            string text = notice?.Text ?? "暂无公告";
-            int cw = W - Pad * 2;
-            int h = TextRenderer.MeasureText(text, Ui.Font, new Size(cw - Ui.S(40), 0), TextFormatFlags.WordBreak | Plain).Height;
-            var box = new TextBox
-            {
-                Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill,
-                BackColor = Ui.Surface, ForeColor = notice == null ? Ui.Muted : Ui.Text, TabStop = false,
-                ScrollBars = h > Ui.S(280) ? ScrollBars.Vertical : ScrollBars.None,
-                Text = text.Replace("\r", "").Replace("\n", "\r\n"),
-            };
-            card.Controls.Add(box);
-            card.Bounds = new Rectangle(Pad, Ui.S(92), cw, Math.Max(Ui.S(48), Math.Min(Ui.S(280), h)) + card.Padding.Vertical + Ui.S(4));
+            card = DialogParts.TextCard(notice?.Text ?? "暂无公告", notice == null ? Ui.Muted : Ui.Text, W, Ui.S(48), Ui.S(280));
 
             more.LinkColor = more.ActiveLinkColor = Ui.Accent;
             more.LinkBehavior = LinkBehavior.HoverUnderline;
@@ -88,20 +65,48 @@ namespace AlroZo.UI
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            var g = e.Graphics;
+            DialogParts.PaintHeader(e.Graphics, W, Ui.AmberSoft, "\uE789", Ui.AmberText,
+                string.IsNullOrEmpty(notice?.Title) ? heading : notice.Title,
+                notice == null ? "开发者发布的公告会显示在这里" : "来自轻卸开发者" + (string.IsNullOrEmpty(notice.Time) ? "" : "  ·  " + notice.Time));
+        }
+    }
+
+    /// <summary>各对话框共用的部分：宽 width，左右各留 Ui.S(28)。</summary>
+    internal static class DialogParts
+    {
+        const TextFormatFlags Plain = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+
+        /// <summary>标题区：圆角图标块 + 粗体标题 + 灰色副标题，下方内容从 Ui.S(92) 开始。</summary>
+        public static void PaintHeader(Graphics g, int width, Color tile, string glyph, Color glyphColor, string title, string subtitle)
+        {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            int d = Ui.S(44);
-            var icon = new Rectangle(Pad, Ui.S(24), d, d);
+            int pad = Ui.S(28), d = Ui.S(44);
+            var icon = new Rectangle(pad, Ui.S(24), d, d);
             using (var p = Ui.RoundRect(icon, Ui.S(12)))
-            using (var b = new SolidBrush(Ui.AmberSoft)) g.FillPath(b, p);
+            using (var b = new SolidBrush(tile)) g.FillPath(b, p);
             using (var f = Ui.IconFont(15f))
-                TextRenderer.DrawText(g, "\uE789", f, icon, Ui.AmberText, Ui.Center);
-            int tx = icon.Right + Ui.S(14), tw = W - tx - Pad;
+                TextRenderer.DrawText(g, glyph, f, icon, glyphColor, Ui.Center);
+            int tx = icon.Right + Ui.S(14), tw = width - tx - pad;
             using (var f = new Font(Ui.Font.FontFamily, 14f, FontStyle.Bold))
-                TextRenderer.DrawText(g, string.IsNullOrEmpty(notice?.Title) ? heading : notice.Title, f,
-                    new Rectangle(tx, Ui.S(22), tw, Ui.S(28)), Ui.Text, Plain | TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(g, notice == null ? "开发者发布的公告会显示在这里" : "来自轻卸开发者" + (string.IsNullOrEmpty(notice.Time) ? "" : "  ·  " + notice.Time),
-                Ui.Font, new Rectangle(tx, Ui.S(52), tw, Ui.S(22)), Ui.Muted, Plain | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(g, title, f, new Rectangle(tx, Ui.S(22), tw, Ui.S(28)), Ui.Text, Plain | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(g, subtitle, Ui.Font, new Rectangle(tx, Ui.S(50), tw, Ui.S(22)), Ui.Muted, Plain | TextFormatFlags.EndEllipsis);
+        }
+
+        /// <summary>标题区下方一段只读文字的卡片：文字不长时卡片跟着变矮，高过 maxHeight 才出滚动条。</summary>
+        public static CardPanel TextCard(string text, Color fore, int width, int minHeight, int maxHeight)
+        {
+            int pad = Ui.S(28), cw = width - pad * 2;
+            var card = new CardPanel { Padding = new Padding(Ui.S(14), Ui.S(12), Ui.S(6), Ui.S(12)) };
+            int h = TextRenderer.MeasureText(text, Ui.Font, new Size(cw - Ui.S(40), 0), TextFormatFlags.WordBreak | Plain).Height;
+            card.Controls.Add(new TextBox
+            {
+                Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill,
+                BackColor = Ui.Surface, ForeColor = fore, TabStop = false,
+                ScrollBars = h > maxHeight ? ScrollBars.Vertical : ScrollBars.None,
+                Text = text.Replace("\r", "").Replace("\n", "\r\n"),
+            });
+            card.Bounds = new Rectangle(pad, Ui.S(92), cw, Math.Max(minHeight, Math.Min(maxHeight, h)) + card.Padding.Vertical + Ui.S(4));
+            return card;
         }
     }
 

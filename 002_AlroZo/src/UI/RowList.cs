@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using AlroZo.Core;
 
 namespace AlroZo.UI
 {
@@ -102,6 +103,14 @@ namespace AlroZo.UI
             }
         }
 
+        /// <summary>单元格里靠右的大小，右边留 rightPad；0 表示未知，画成灰色的“—”。</summary>
+        public static void DrawSize(Graphics g, long bytes, Font font, Rectangle cell, int rightPad)
+        {
+            TextRenderer.DrawText(g, bytes > 0 ? PathUtil.FormatSize(bytes) : "—", font,
+                new Rectangle(cell.X, cell.Y, cell.Width - rightPad, cell.Height), bytes > 0 ? Ui.Text : Ui.Faint,
+                TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+        }
+
         // 提示是叠在列表上方的兄弟控件：列表自己的子控件会被行区域盖住。
         private void UpdateEmpty()
         {
@@ -154,10 +163,10 @@ namespace AlroZo.UI
             Rectangle cell = e.Bounds;
             if (e.ColumnIndex == 0) cell.Width = Columns[0].Width;
             if (PaintCell == null) return;
-            Region clip = e.Graphics.Clip;
+            GraphicsState state = e.Graphics.Save();
             e.Graphics.SetClip(cell, CombineMode.Intersect);
             PaintCell(e.Graphics, e.Item, e.ColumnIndex, cell);
-            e.Graphics.Clip = clip;
+            e.Graphics.Restore(state);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)

@@ -77,11 +77,11 @@ namespace AlroZo.UI
             using (SolidBrush b = new SolidBrush(Color.FromArgb(60, 255, 255, 255))) g.FillPath(b, p);
             // A block a quarter of the track wide slides across and wraps around.
             float bw = track.Width / 4, bx = track.X + (track.Width + bw) * phase - bw;
-            var old = g.Clip;
+            var old = g.Save();
             using (GraphicsPath p = Ui.RoundRect(track, Ui.S(3))) g.SetClip(p);
             using (GraphicsPath p = Ui.RoundRect(new RectangleF(bx, track.Y, bw, track.Height), Ui.S(3)))
             using (SolidBrush b = new SolidBrush(Color.White)) g.FillPath(b, p);
-            g.Clip = old;
+            g.Restore(old);
         }
     }
 }

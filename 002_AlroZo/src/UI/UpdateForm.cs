@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -12,13 +11,12 @@ namespace AlroZo.UI
     /// 新版本提示：版本、日期和更新说明；“立即更新”下载并校验安装程序，启动它后退出轻卸，
     /// 让安装程序替换正在运行的文件。只有安装版能这样升级（见 Updater.IsInstalled），免安装版改为打开官网。
     /// </summary>
-    internal sealed class UpdateForm : Form
+    internal sealed class UpdateForm : DialogForm
     {
         const TextFormatFlags Plain = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
 
         readonly UpdateInfo info;
         readonly bool installed = Updater.IsInstalled;
-        readonly TextBox notes = new TextBox();
         readonly ModernButton update;
         readonly ModernButton later = Ui.MakeButton("以后再说", false, null);
         readonly CancellationTokenSource cts = new CancellationTokenSource();
@@ -39,51 +37,29 @@ namespace AlroZo.UI
         public static async Task<UpdateInfo> CheckManuallyAsync(IWin32Window owner)
         {
             Diag.Step("检查更新");
-            UpdateInfo info;
+            UpdateInfo info = null;
+            string error = null;
             try { info = await Updater.CheckAsync(CancellationToken.None); }
-            catch (Exception ex)
-            {
-                Ui.Error(owner, "检查更新失败：" + Why(ex));
-                return null;
-            }
-            if (info == null) Ui.Info(owner, "已是最新版本（v" + Updater.Current + "）。");
+            catch (Exception ex) { error = Why(ex); }
+            // 检查期间主窗口可能已经关闭
+            if ((owner as Control)?.IsDisposed == true) return null;
+            if (error != null) Ui.Error(owner, "检查更新失败：" + error);
+            else if (info == null) Ui.Info(owner, "已是最新版本（v" + Updater.Current + "）。");
             return info;
         }
 
         /// Updater 的 InvalidDataException 带着写给用户的原因，其余异常换成一句人话。
         static string Why(Exception ex) => ex is System.IO.InvalidDataException ? ex.Message : Diag.Reason(ex);
 
-        UpdateForm(UpdateInfo info)
+        UpdateForm(UpdateInfo info) : base("发现新版本")
         {
             this.info = info;
-            Text = "发现新版本";
-            Font = Ui.Font;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = Ui.PageBg;
-            DoubleBuffered = true;
-            Ui.StyleTitleBar(this, Ui.PageBg);
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             status = installed ? "下载完成后会自动安装，轻卸将关闭并在安装后重新打开"
                 : "当前是免安装版，不能自动更新，请到官网下载新版本";
             update = Ui.MakeButton(installed ? "立即更新" : "前往官网", true, installed ? "\uE896" : "\uE774");
 
-            var card = new CardPanel { Padding = new Padding(Ui.S(14), Ui.S(12), Ui.S(6), Ui.S(12)) };
-            notes.Multiline = true;
-            notes.ReadOnly = true;
-            notes.BorderStyle = BorderStyle.None;
-            notes.BackColor = Ui.Surface;
-            notes.ForeColor = Ui.Text;
-            notes.Dock = DockStyle.Fill;
-            notes.Text = string.IsNullOrWhiteSpace(info.Notes) ? "（没有更新说明）" : info.Notes.Replace("\r", "").Replace("\n", "\r\n");
-            // 说明不长时卡片跟着变矮，太长才出滚动条
-            int h = TextRenderer.MeasureText(notes.Text, Ui.Font, new Size(W - Pad * 2 - Ui.S(40), 0), TextFormatFlags.WordBreak | Plain).Height;
-            notes.ScrollBars = h > Ui.S(220) ? ScrollBars.Vertical : ScrollBars.None;
-            card.Controls.Add(notes);
-            card.Bounds = new Rectangle(Pad, Ui.S(92), W - Pad * 2, Math.Max(Ui.S(60), Math.Min(Ui.S(220), h)) + card.Padding.Vertical + Ui.S(4));
+            var card = DialogParts.TextCard(string.IsNullOrWhiteSpace(info.Notes) ? "（没有更新说明）" : info.Notes, Ui.Text, W, Ui.S(60), Ui.S(220));
             notesBottom = card.Bottom;
 
             foreach (var b in new[] { update, later })
@@ -149,21 +125,11 @@ namespace AlroZo.UI
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            var g = e.Graphics;
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            int d = Ui.S(44);
-            var icon = new Rectangle(Pad, Ui.S(24), d, d);
-            using (var p = Ui.RoundRect(icon, Ui.S(12)))
-            using (var b = new SolidBrush(Ui.AccentSoft)) g.FillPath(b, p);
-            using (var f = Ui.IconFont(15f))
-                TextRenderer.DrawText(g, "\uE895", f, icon, Ui.Accent, Ui.Center);
-            using (var f = new Font(Ui.Font.FontFamily, 14f, FontStyle.Bold))
-                TextRenderer.DrawText(g, "发现新版本 v" + info.Version, f, new Point(icon.Right + Ui.S(14), Ui.S(22)), Ui.Text, Plain);
-            TextRenderer.DrawText(g, "当前版本 v" + Updater.Current + (string.IsNullOrEmpty(info.Date) ? "" : "  ·  发布于 " + info.Date)
-                + (info.Size > 0 ? "  ·  " + PathUtil.FormatSize(info.Size) : ""),
-                Ui.Font, new Rectangle(icon.Right + Ui.S(14), Ui.S(50), W - icon.Right - Ui.S(14) - Pad, Ui.S(22)), Ui.Muted,
-                Plain | TextFormatFlags.EndEllipsis);
+            DialogParts.PaintHeader(e.Graphics, W, Ui.AccentSoft, "\uE895", Ui.Accent, "发现新版本 v" + info.Version,
+                "当前版本 v" + Updater.Current + (string.IsNullOrEmpty(info.Date) ? "" : "  ·  发布于 " + info.Date)
+                + (info.Size > 0 ? "  ·  " + PathUtil.FormatSize(info.Size) : ""));
 
+            var g = e.Graphics;
             var sr = StatusRect;
             TextRenderer.DrawText(g, status, Ui.SmallFont, new Rectangle(sr.X, sr.Y, sr.Width, Ui.S(20)),
                 failed ? Ui.Danger : Ui.Muted, Plain | TextFormatFlags.EndEllipsis);
