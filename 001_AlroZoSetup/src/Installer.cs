@@ -5,6 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
+using AlroZo.Core;
+using static AlroZo.Core.PathUtil;
 
 namespace AlroZo.Setup
 {
@@ -32,19 +34,13 @@ namespace AlroZo.Setup
             get { return ExistingDir() ?? Path.Combine(Env("ProgramW6432") ?? Env("ProgramFiles") ?? @"C:\Program Files", "AlroZo"); }
         }
 
-        static string Env(string name)
-        {
-            string v = Environment.GetEnvironmentVariable(name);
-            return string.IsNullOrEmpty(v) ? null : v;
-        }
-
         static string StartMenuLink { get { return Path.Combine(Env("ProgramData") ?? @"C:\ProgramData", "Microsoft", "Windows", "Start Menu", "Programs", "轻卸.lnk"); } }
         static string DesktopLink { get { return Path.Combine(Env("PUBLIC") ?? @"C:\Users\Public", "Desktop", "轻卸.lnk"); } }
 
         /// <summary>与主程序 Settings.DataDir 同一位置（安装程序不编译 Settings，这里按同样的规则求出）。</summary>
         static string DataDir
         {
-            get { return Path.Combine(Env("LOCALAPPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlroZo"); }
+            get { return Path.Combine(Env("LOCALAPPDATA", Environment.SpecialFolder.LocalApplicationData), "AlroZo"); }
         }
 
         static string Value(string name)
@@ -74,8 +70,7 @@ namespace AlroZo.Setup
             string root = Path.GetPathRoot(full);
             if (string.Equals(root.TrimEnd('\\'), full.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 return "不能直接安装到磁盘根目录，请选择一个文件夹。";
-            string win = Env("windir") ?? Env("SystemRoot") ?? @"C:\Windows";
-            if (IsUnder(full, win)) return "不能安装到 Windows 系统文件夹。";
+            if (PathUtil.IsSameOrUnder(full, PathUtil.WinDir)) return "不能安装到 Windows 系统文件夹。";
             // 找到已存在的最近一级目录，试写一个临时文件
             string probe = full;
             while (probe != null && !Directory.Exists(probe)) probe = Path.GetDirectoryName(probe);
@@ -83,13 +78,6 @@ namespace AlroZo.Setup
             try { using (File.Create(Path.Combine(probe, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { } }
             catch (Exception) { return "没有写入该位置的权限，请以管理员身份运行或换一个位置。"; }
             return null;
-        }
-
-        static bool IsUnder(string path, string dir)
-        {
-            char sep = Path.DirectorySeparatorChar;
-            path = path.TrimEnd(sep); dir = dir.TrimEnd(sep);
-            return path.Equals(dir, StringComparison.OrdinalIgnoreCase) || path.StartsWith(dir + sep, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>从该目录运行的轻卸进程。</summary>

@@ -4,8 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-namespace AlroZo.Core { }   // SetupForm 引用此命名空间；安装程序不编译主程序的 Core
-
 namespace AlroZo.Setup
 {
     static class Program
