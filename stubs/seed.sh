@@ -179,6 +179,11 @@ static class Seed
             "InstallLocation", PF + "/GoneTool", "DisplayIcon", PF + "/GoneTool/GoneTool.exe",
             "UninstallString", Q(PF + "/GoneTool/unins000.exe"));
 
+        // the machine: Windows 11 24H2 (its ProductName still says Windows 10) with .NET Framework 4.8
+        Set(HKLM, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "Windows 10 Pro", "DisplayVersion", "24H2",
+            "CurrentBuild", "26100", "UBR", 2605);
+        Set(HKLM, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Version", "4.8.04084");
+
         // hidden from the list, as Windows hides it: a system component
         Set(HKLM, Un + "SampleRuntime", "DisplayName", "示例运行库组件", "DisplayVersion", "1.0", "SystemComponent", 1);
 

@@ -44,7 +44,7 @@ namespace AlroZo.Tests
             finally { Registry.CurrentUser.DeleteSubKeyTree(root, false); }
         }
 
-        // 备份文件损坏时撤销报告原因，不把异常抛给界面
+        // 备份文件损坏时撤销报告 Restore 给的原因，不把异常抛给界面
         [Fact]
         public void Undo_ReportsABrokenBackup()
         {
@@ -53,7 +53,7 @@ namespace AlroZo.Tests
             try
             {
                 Assert.False(HistoryPage.Undo(new HistoryEntry { Name = "AZT", BackupFile = file }, out _, out string error));
-                Assert.False(string.IsNullOrEmpty(error));
+                Assert.Equal("不是注册表备份文件：" + Path.GetFileName(file), error);
             }
             finally { File.Delete(file); }
         }

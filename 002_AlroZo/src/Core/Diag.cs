@@ -125,6 +125,9 @@ namespace AlroZo.Core
             }
         }
 
+        /// <summary>InvalidDataException 带着写给用户的原因（更新、备份文件），其余异常换成 Reason 的一句人话。</summary>
+        public static string Why(Exception ex) => ex is InvalidDataException ? ex.Message : Reason(ex);
+
         /// <summary>给用户看的那一段话；详细信息不带上完整异常类型名，免得吓人。</summary>
         public static string Summarize(Exception ex)
         {

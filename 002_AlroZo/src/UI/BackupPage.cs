@@ -52,7 +52,7 @@ namespace AlroZo.UI
             if (!Ui.Ask(FindForm(), "把备份“" + f.Name + "”中的注册表项写回注册表？", MessageBoxIcon.Question)) return;
             Diag.Step("还原备份 " + f.Name);
             try { Ui.Info(FindForm(), "已还原 " + LeftoverCleaner.Restore(f.FullName) + " 个注册表项。"); }
-            catch (Exception ex) { Ui.Error(FindForm(), "还原失败：" + Diag.Reason(ex)); }
+            catch (Exception ex) { Ui.Error(FindForm(), "还原失败：" + Diag.Why(ex)); }
         }
 
         void Delete(FileInfo f)

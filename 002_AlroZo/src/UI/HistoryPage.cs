@@ -52,7 +52,7 @@ namespace AlroZo.UI
             error = null;
             if (!CanUndo(e)) { error = "这条记录的备份文件已不存在"; return false; }
             try { restored = LeftoverCleaner.Restore(e.BackupFile); return true; }
-            catch (Exception ex) { error = Diag.Reason(ex); return false; }
+            catch (Exception ex) { error = Diag.Why(ex); return false; }
         }
 
         void UndoClicked(HistoryEntry e)

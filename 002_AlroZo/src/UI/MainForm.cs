@@ -774,7 +774,7 @@ namespace AlroZo.UI
             list.ResetHot();
             list.Items.AddRange(filtered);
             foreach (var a in selected)
-                if (itemOf.TryGetValue(a, out var it) && it.ListView != null) it.Selected = true;
+                if (itemOf.TryGetValue(a, out var it)) it.Selected = it.ListView != null;
             list.EndUpdate();
             list.FitColumns();
             list.SetEmptyText(apps.Count == 0 ? "" : q.Length > 0 ? "没有找到匹配的程序" : category.Empty);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -12,10 +11,6 @@ namespace AlroZo.UI
     {
         protected readonly Notice notice;
         readonly string heading;
-        readonly List<ModernButton> buttons = new List<ModernButton>();
-        readonly CardPanel card;
-        readonly LinkLabel more = new LinkLabel { Text = "查看详情", AutoSize = true };
-        readonly bool hasUrl;
 
         int W => Ui.S(460);
         int Pad => Ui.S(28);
@@ -30,36 +25,27 @@ namespace AlroZo.UI
             this.notice = notice;
             this.heading = heading;
 
-            card = DialogParts.TextCard(notice?.Text ?? "暂无公告", notice == null ? Ui.Muted : Ui.Text, W, Ui.S(48), Ui.S(280));
-
+            var card = DialogParts.TextCard(notice?.Text ?? "暂无公告", notice == null ? Ui.Muted : Ui.Text, W, Ui.S(48), Ui.S(280));
+            var more = new LinkLabel { Text = "查看详情", AutoSize = true };
             more.LinkColor = more.ActiveLinkColor = Ui.Accent;
             more.LinkBehavior = LinkBehavior.HoverUnderline;
             more.BackColor = Ui.PageBg;
-            more.Visible = hasUrl = !string.IsNullOrEmpty(notice?.Url);
+            bool hasUrl = more.Visible = !string.IsNullOrEmpty(notice?.Url);
             more.Location = new Point(Pad + Ui.S(2), card.Bottom + Ui.S(10));
             more.LinkClicked += (s, e) => AboutForm.OpenSite(this, notice.Url);
             Controls.Add(card);
             Controls.Add(more);
 
-            AddButton(notice == null ? "关闭" : "知道了", true, (s, e) => Close());
-            CancelButton = buttons[0];
-            Shown += (s, e) => buttons[0].Focus();
-        }
-
-        /// <summary>按钮从右往左排，第一个在最右边。</summary>
-        protected void AddButton(string text, bool accent, EventHandler click)
-        {
-            var b = Ui.MakeButton(text, accent, null);
-            b.AutoSize = false;
-            b.Size = new Size(Math.Max(Ui.S(100), b.GetPreferredSize(Size.Empty).Width), Ui.S(38));
-            b.CornerRadius = Ui.S(19);
-            b.Click += click;
-            int y = (hasUrl ? more.Bottom : card.Bottom) + Ui.S(20);
-            int right = buttons.Count == 0 ? W - Pad : buttons[buttons.Count - 1].Left - Ui.S(10);
-            b.Location = new Point(right - b.Width, y);
-            buttons.Add(b);
-            Controls.Add(b);
-            ClientSize = new Size(W, b.Bottom + Ui.S(22));
+            var ok = Ui.MakeButton(notice == null ? "关闭" : "知道了", true, null);
+            ok.AutoSize = false;
+            ok.Size = new Size(Math.Max(Ui.S(100), ok.GetPreferredSize(Size.Empty).Width), Ui.S(38));
+            ok.CornerRadius = Ui.S(19);
+            ok.Click += (s, e) => Close();
+            ok.Location = new Point(W - Pad - ok.Width, (hasUrl ? more.Bottom : card.Bottom) + Ui.S(20));
+            Controls.Add(ok);
+            ClientSize = new Size(W, ok.Bottom + Ui.S(22));
+            CancelButton = ok;
+            Shown += (s, e) => ok.Focus();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -110,18 +96,9 @@ namespace AlroZo.UI
         }
     }
 
-    /// <summary>公告中心：当前公告（没有时显示“暂无公告”），可以不再显示这条公告。</summary>
+    /// <summary>公告中心：当前公告，没有时显示“暂无公告”。</summary>
     internal sealed class NoticeCenterForm : NoticeForm
     {
-        public NoticeCenterForm(Notice notice) : base(notice, "公告中心")
-        {
-            if (notice == null) return;
-            AddButton("不再显示", false, (s, e) =>
-            {
-                NoticeService.Dismiss(notice);
-                DialogResult = DialogResult.OK;
-                Close();
-            });
-        }
+        public NoticeCenterForm(Notice notice) : base(notice, "公告中心") { }
     }
 }

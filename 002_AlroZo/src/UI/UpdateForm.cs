@@ -40,16 +40,13 @@ namespace AlroZo.UI
             UpdateInfo info = null;
             string error = null;
             try { info = await Updater.CheckAsync(CancellationToken.None); }
-            catch (Exception ex) { error = Why(ex); }
+            catch (Exception ex) { error = Diag.Why(ex); }
             // 检查期间主窗口可能已经关闭
             if ((owner as Control)?.IsDisposed == true) return null;
             if (error != null) Ui.Error(owner, "检查更新失败：" + error);
             else if (info == null) Ui.Info(owner, "已是最新版本（v" + Updater.Current + "）。");
             return info;
         }
-
-        /// Updater 的 InvalidDataException 带着写给用户的原因，其余异常换成一句人话。
-        static string Why(Exception ex) => ex is System.IO.InvalidDataException ? ex.Message : Diag.Reason(ex);
 
         UpdateForm(UpdateInfo info) : base("发现新版本")
         {
@@ -110,7 +107,7 @@ namespace AlroZo.UI
                 update.Enabled = true;
                 update.Text = "重试";
                 later.Text = "以后再说";
-                SetStatus("更新失败：" + Why(ex), -1, true);
+                SetStatus("更新失败：" + Diag.Why(ex), -1, true);
             }
         }
 
