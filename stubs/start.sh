@@ -43,7 +43,7 @@ export ProgramFiles="$C/Program Files" ProgramW6432="$C/Program Files" CommonPro
 export USERNAME=user USERPROFILE=$U PUBLIC=$C/Users/Public APPDATA=$U/AppData/Roaming LOCALAPPDATA=$U/AppData/Local
 export TEMP=$U/AppData/Local/Temp TMP=$U/AppData/Local/Temp
 # Mono's own config maps kernel32.dll to functions of its own; this user config (HOME above) sends
-# the rest of kernel32.dll to the stand-in libkernel32.so (user32, shell32, dwmapi resolve by name).
+# the rest of kernel32.dll to the stand-in libkernel32.so (user32 and dwmapi resolve by name).
 mkdir -p "$HOME/.mono"
 echo '<configuration><dllmap dll="i:kernel32.dll" target="libkernel32.so"/></configuration>' > "$HOME/.mono/config"
 export LD_LIBRARY_PATH=$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} PATH=$root/stubs/bin:$PATH

@@ -45,12 +45,8 @@ namespace AlroZo.Setup
 
         static string Value(string name)
         {
-            using (RegistryKey hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey key = hk.OpenSubKey(UninstallKey))
-            {
-                string v = (key?.GetValue(name) as string)?.TrimEnd('\\');
-                return string.IsNullOrEmpty(v) ? null : v;
-            }
+            string v = RegistryUtil.Value(RegistryHive.LocalMachine, UninstallKey, name)?.TrimEnd('\\');
+            return string.IsNullOrEmpty(v) ? null : v;
         }
 
         public static string ExistingVersion() { return Value("DisplayVersion"); }

@@ -89,14 +89,11 @@ namespace AlroZo.Tests
             {
                 Settings.Set(nameof(Settings.RareDays), s => s.RareDays = 45);
                 Assert.Contains(nameof(Settings.RareDays), seen);
-                Settings.Reload();
-                Assert.Equal(45, Settings.Current.RareDays);
+                Assert.Equal(45, Settings.ReadJson<Settings>("settings.json").RareDays);
 
-                // 损坏的文件：回到默认值
+                // 损坏的文件读不出来，下次启动用默认值
                 File.WriteAllText(Path.Combine(Settings.DataDir, "settings.json"), "{ not json");
-                Settings.Reload();
-                Assert.Equal(90, Settings.Current.RareDays);
-                Assert.True(Settings.Current.AutoUpdate);
+                Assert.Null(Settings.ReadJson<Settings>("settings.json"));
             }
             finally
             {

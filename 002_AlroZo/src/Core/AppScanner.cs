@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security;
 using AlroZo.Models;
 using Microsoft.Win32;
+using static AlroZo.Core.RegistryUtil;
 
 namespace AlroZo.Core
 {
@@ -34,27 +34,16 @@ namespace AlroZo.Core
 
         static void Read(RegistryHive hive, string path, List<InstalledApp> into)
         {
-            try
+            // 一项读不出时跳过它，其余照读
+            RegistryUtil.Read(hive, path, parent =>
             {
-                using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
-                using (var parent = root.OpenSubKey(path))
-                {
-                    if (parent == null) return;
-                    foreach (var sub in parent.GetSubKeyNames())
+                foreach (var sub in parent.GetSubKeyNames())
+                    RegistryUtil.Read(hive, path + "\\" + sub, k =>
                     {
-                        try
-                        {
-                            using (var k = parent.OpenSubKey(sub))
-                            {
-                                var app = k == null ? null : FromKey(k, hive, path + "\\" + sub);
-                                if (app != null) into.Add(app);
-                            }
-                        }
-                        catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is System.IO.IOException) { }
-                    }
-                }
-            }
-            catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is System.IO.IOException) { }
+                        var app = FromKey(k, hive, path + "\\" + sub);
+                        if (app != null) into.Add(app);
+                    });
+            });
         }
 
         static InstalledApp FromKey(RegistryKey k, RegistryHive hive, string keyPath)
@@ -89,12 +78,6 @@ namespace AlroZo.Core
         static int Completeness(InstalledApp a)
             => new object[] { a.Publisher, a.InstallDate, a.InstallLocation, a.DisplayIcon, a.UninstallString, a.QuietUninstallString }
                    .Count(x => x != null) + (a.SizeBytes > 0 ? 1 : 0);
-
-        static string Str(RegistryKey k, string name)
-        {
-            var s = Convert.ToString(k.GetValue(name), CultureInfo.InvariantCulture)?.Trim();
-            return string.IsNullOrEmpty(s) ? null : s;
-        }
 
         static int Int(RegistryKey k, string name)
         {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
+using static AlroZo.Core.RegistryUtil;
 
 namespace AlroZo.Core
 {
@@ -30,16 +31,6 @@ namespace AlroZo.Core
         const string FileExts = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\";
         const string UrlAssoc = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\";
 
-        static string Read(RegistryKey root, string path, string name)
-        {
-            try
-            {
-                using (var k = root.OpenSubKey(path))
-                    return k?.GetValue(name) is string s && s.Trim().Length > 0 ? s.Trim() : null;
-            }
-            catch (Exception e) when (e is System.Security.SecurityException || e is UnauthorizedAccessException || e is IOException) { return null; }
-        }
-
         /// <summary>
         /// 读一个扩展名（".pdf"）或协议（"http"）的当前打开方式。withOwner 时顺带找出程序属于哪个已安装软件。
         /// </summary>
@@ -53,30 +44,30 @@ namespace AlroZo.Core
                 Group = Common.FirstOrDefault(g => g.Exts.Contains(ext, StringComparer.OrdinalIgnoreCase)).Group,
             };
             // 扩展名的默认值是类名；协议自己就是类（HKCR\http\shell\open\command）
-            string cls = !proto ? Read(Registry.ClassesRoot, ext, "")
-                       : Read(Registry.ClassesRoot, ext + @"\shell\open\command", "") != null ? ext : null;
-            a.ProgId = Read(Registry.CurrentUser, (proto ? UrlAssoc : FileExts) + ext + @"\UserChoice", "ProgId") ?? cls;
+            string cls = !proto ? Value(RegistryHive.ClassesRoot, ext, "")
+                       : Value(RegistryHive.ClassesRoot, ext + @"\shell\open\command", "") != null ? ext : null;
+            a.ProgId = Value(RegistryHive.CurrentUser, (proto ? UrlAssoc : FileExts) + ext + @"\UserChoice", "ProgId") ?? cls;
             if (a.ProgId == null) return a;
-            a.TypeName = Read(Registry.ClassesRoot, cls ?? a.ProgId, "");
+            a.TypeName = Value(RegistryHive.ClassesRoot, cls ?? a.ProgId, "");
 
             // 商店应用的 ProgId 以 AppX 开头，没有可执行文件
             a.IsStoreApp = a.ProgId.StartsWith("AppX", StringComparison.OrdinalIgnoreCase);
-            string name = Read(Registry.ClassesRoot, a.ProgId + @"\Application", "ApplicationName");
-            string verb = Read(Registry.ClassesRoot, a.ProgId + @"\shell", "") ?? "open";
-            string cmd = Read(Registry.ClassesRoot, a.ProgId + @"\shell\" + verb + @"\command", "")
-                         ?? Read(Registry.ClassesRoot, a.ProgId + @"\shell\open\command", "");
+            string name = Value(RegistryHive.ClassesRoot, a.ProgId + @"\Application", "ApplicationName");
+            string verb = Value(RegistryHive.ClassesRoot, a.ProgId + @"\shell", "") ?? "open";
+            string cmd = Value(RegistryHive.ClassesRoot, a.ProgId + @"\shell\" + verb + @"\command", "")
+                         ?? Value(RegistryHive.ClassesRoot, a.ProgId + @"\shell\open\command", "");
             if (!a.IsStoreApp && PathUtil.SplitCommand(cmd, out var exe, out _))
             {
                 a.ExePath = exe;
                 // 只有带路径的程序才能确定已经不在了
                 a.Broken = exe.IndexOfAny(new[] { '\\', '/' }) >= 0 && !File.Exists(exe);
-                name = name ?? Read(Registry.ClassesRoot, @"Applications\" + Path.GetFileName(exe), "FriendlyAppName");
+                name = name ?? Value(RegistryHive.ClassesRoot, @"Applications\" + Path.GetFileName(exe), "FriendlyAppName");
                 if (name == null && !a.Broken)
                     try { name = FileVersionInfo.GetVersionInfo(exe).FileDescription; } catch (Exception) { }
                 if (withOwner) a.Owner = DiskAdvisor.OwnerOf(exe);
             }
             // "@shell32.dll,-1234" 这样的资源引用读不出文字，不显示
-            if (string.IsNullOrWhiteSpace(name) || name.StartsWith("@")) name = Read(Registry.ClassesRoot, a.ProgId, "");
+            if (string.IsNullOrWhiteSpace(name) || name.StartsWith("@")) name = Value(RegistryHive.ClassesRoot, a.ProgId, "");
             if (string.IsNullOrWhiteSpace(name) || name.StartsWith("@")) name = a.ExePath == null ? null : Path.GetFileNameWithoutExtension(a.ExePath);
             a.AppName = name;
             return a;

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlroZo.Models;
 using Microsoft.Win32;
 using static AlroZo.Core.PathUtil;
+using static AlroZo.Core.RegistryUtil;
 
 namespace AlroZo.Core
 {
@@ -249,17 +249,6 @@ namespace AlroZo.Core
         }
 
         // ---------------------------------------------------------------- 注册表
-
-        static void Read(RegistryHive hive, string path, Action<RegistryKey> read)
-        {
-            try
-            {
-                using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
-                using (var k = root.OpenSubKey(path))
-                    if (k != null) read(k);
-            }
-            catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is IOException) { }
-        }
 
         static List<string> SubKeys(RegistryHive hive, string path)
         {

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Security;
 using Microsoft.Win32;
 
@@ -35,6 +37,33 @@ namespace AlroZo.Core
             }
             catch (SecurityException) { return true; }
             catch (UnauthorizedAccessException) { return true; }
+        }
+
+        /// <summary>打开键交给 read；键不存在、没有权限或读不出时什么也不做。</summary>
+        public static void Read(RegistryHive hive, string keyPath, Action<RegistryKey> read)
+        {
+            try
+            {
+                using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+                using (var k = root.OpenSubKey(keyPath))
+                    if (k != null) read(k);
+            }
+            catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is IOException) { }
+        }
+
+        /// <summary>键里的一个值，转成文字并去掉首尾空白；没有或为空时为 null。</summary>
+        public static string Str(RegistryKey k, string name)
+        {
+            var s = Convert.ToString(k.GetValue(name), CultureInfo.InvariantCulture)?.Trim();
+            return string.IsNullOrEmpty(s) ? null : s;
+        }
+
+        /// <summary>打开键读一个值（同 Str）；键不存在或读不出时为 null。</summary>
+        public static string Value(RegistryHive hive, string keyPath, string name)
+        {
+            string v = null;
+            Read(hive, keyPath, k => v = Str(k, name));
+            return v;
         }
     }
 }

@@ -56,12 +56,6 @@ namespace AlroZo.Core
             Changed?.Invoke(name);
         }
 
-        /// <summary>重新从文件读取（测试用）。</summary>
-        internal static void Reload()
-        {
-            lock (sync) current = Load();
-        }
-
         static Settings Load() => ReadJson<Settings>("settings.json") ?? new Settings();
 
         /// <summary>读数据目录里的 JSON 文件；不存在或损坏时为 null。</summary>

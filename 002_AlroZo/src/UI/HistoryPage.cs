@@ -32,7 +32,7 @@ namespace AlroZo.UI
 
         public void Reload()
         {
-            entries = HistoryStore.Load().OrderByDescending(h => h.Time).ToList();
+            entries = HistoryStore.Load();
             long freed = entries.Sum(h => h.FreedBytes);
             subtitle.Text = entries.Count == 0 ? "卸载并清理残留后，记录会出现在这里"
                 : $"共 {entries.Count} 条记录，累计释放 {PathUtil.FormatSize(freed)}；带备份的记录可以撤销，恢复当时删除的注册表项";

@@ -20,7 +20,6 @@ namespace AlroZo.UI
         readonly CheckToggle autoUpdate = new CheckToggle { Text = "开启" };
         readonly CheckToggle showNotices = new CheckToggle { Text = "开启" };
         readonly CheckToggle recycle = new CheckToggle { Text = "开启" };
-        readonly SettingRow dataRow;
         bool loading;
 
         public SettingsPage()
@@ -42,8 +41,6 @@ namespace AlroZo.UI
             notices.Click += (s, e) => NoticeCenterRequested?.Invoke();
             var feedback = Ui.MakeButton("反馈问题", false, "\uED15");
             feedback.Click += (s, e) => FeedbackRequested?.Invoke();
-            var open = Ui.MakeButton("打开", false, "\uE838");
-            open.Click += (s, e) => Ui.OpenFolder(Settings.DataDir);
 
             var rows = new[]
             {
@@ -51,8 +48,7 @@ namespace AlroZo.UI
                 new SettingRow("自动检查更新", "启动时和之后每隔一段时间检查新版本，有新版本时提示你", check, autoUpdate),
                 new SettingRow("显示公告", "在程序列表上方显示开发者发布的公告", notices, showNotices),
                 new SettingRow("删除的文件放入回收站", "清理残留时默认勾选；更安全，但文件会暂时占用空间，直到清空回收站", recycle),
-                new SettingRow("反馈问题", "遇到问题或有想法，都可以告诉开发者", feedback),
-                dataRow = new SettingRow("数据文件夹", "", open) { Last = true },
+                new SettingRow("反馈问题", "遇到问题或有想法，都可以告诉开发者", feedback) { Last = true },
             };
             var card = new CardPanel { Dock = DockStyle.Top, Padding = new Padding(Ui.S(8), Ui.S(6), Ui.S(8), Ui.S(6)) };
             card.Height = rows.Sum(r => r.Height) + card.Padding.Vertical;
@@ -70,7 +66,6 @@ namespace AlroZo.UI
             showNotices.Checked = s.ShowNotices;
             recycle.Checked = s.RecycleByDefault;
             loading = false;
-            dataRow.Description = "卸载历史、注册表备份和公告记录都保存在 " + Settings.DataDir;
             subtitle.Text = "修改后立即生效  ·  轻卸 v" + Updater.Current + "（" + (Updater.IsInstalled ? "安装版" : "免安装版") + "）";
         }
 
@@ -78,8 +73,8 @@ namespace AlroZo.UI
         sealed class SettingRow : Panel
         {
             readonly string title;
+            readonly string description;
             readonly Control[] controls;
-            string description;
             public bool Last;
 
             public SettingRow(string title, string description, params Control[] controls)
@@ -91,8 +86,6 @@ namespace AlroZo.UI
                 DoubleBuffered = true;
                 foreach (var c in controls) { c.BackColor = Ui.Surface; Controls.Add(c); }
             }
-
-            public string Description { set { description = value; Invalidate(); } }
 
             protected override void OnLayout(LayoutEventArgs e)
             {

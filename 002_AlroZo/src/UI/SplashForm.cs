@@ -72,16 +72,8 @@ namespace AlroZo.UI
             int by = ClientSize.Height - Ui.S(64);
             TextRenderer.DrawText(g, "正在扫描已安装的程序…", Ui.SmallFont, new Rectangle(x, by, ClientSize.Width - x * 2, Ui.S(20)),
                 Color.FromArgb(215, 212, 245), f);
-            var track = new RectangleF(x, by + Ui.S(28), ClientSize.Width - x * 2, Ui.S(6));
-            using (GraphicsPath p = Ui.RoundRect(track, Ui.S(3)))
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(60, 255, 255, 255))) g.FillPath(b, p);
-            // A block a quarter of the track wide slides across and wraps around.
-            float bw = track.Width / 4, bx = track.X + (track.Width + bw) * phase - bw;
-            var old = g.Save();
-            using (GraphicsPath p = Ui.RoundRect(track, Ui.S(3))) g.SetClip(p);
-            using (GraphicsPath p = Ui.RoundRect(new RectangleF(bx, track.Y, bw, track.Height), Ui.S(3)))
-            using (SolidBrush b = new SolidBrush(Color.White)) g.FillPath(b, p);
-            g.Restore(old);
+            ProgressForm.DrawSlider(g, new RectangleF(x, by + Ui.S(28), ClientSize.Width - x * 2, Ui.S(6)), phase,
+                Color.FromArgb(60, 255, 255, 255), Color.White);
         }
     }
 }
