@@ -212,12 +212,13 @@ namespace AlroZo.Setup
                 dlg.Description = "选择轻卸的安装位置";
                 dlg.SelectedPath = installDir;
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                // The trailing backslash is trimmed first so the EndsWith test and Combine see a
-                // bare folder name. A picked parent such as D:\Apps becomes D:\Apps\AlroZo, while
-                // a folder already ending in AlroZo (any case) is kept as is.
+                // The trailing backslash is trimmed first so the EndsWith test sees a bare folder
+                // name; Combine takes the picked path as it is, so a drive root D:\ becomes
+                // D:\AlroZo and a parent such as D:\Apps becomes D:\Apps\AlroZo, while a folder
+                // already ending in AlroZo (any case) is kept as is.
                 string path = dlg.SelectedPath.TrimEnd('\\');
                 if (!path.EndsWith("AlroZo", StringComparison.OrdinalIgnoreCase))
-                    path = System.IO.Path.Combine(path, "AlroZo");
+                    path = System.IO.Path.Combine(dlg.SelectedPath, "AlroZo");
                 installDir = path;
                 Invalidate();
             }

@@ -285,8 +285,8 @@ namespace AlroZo.Core
                 token.ThrowIfCancellationRequested();
                 string d = stack.Pop();
                 var list = new List<BigFile>();
-                // Always prefixes "\\?\", unlike ReadDir, which leaves "\\" paths alone.
-                var h = FindFirstFileExW("\\\\?\\" + d + "\\*", 1, out var data, 0, IntPtr.Zero, 0x00000002);
+                // Only a drive path takes "\\?\"; network ("\\") and relative paths stay as they are.
+                var h = FindFirstFileExW((d.Length > 1 && d[1] == ':' ? "\\\\?\\" + d : d) + "\\*", 1, out var data, 0, IntPtr.Zero, 0x00000002);
                 if (h != InvalidHandle)
                 {
                     try

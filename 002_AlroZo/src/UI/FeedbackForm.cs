@@ -312,6 +312,7 @@ namespace AlroZo.UI
             var sb = new StringBuilder();
             Dump(sb, d, "");
 
+            using (var mono = new Font("Consolas", 9.5f))
             using (var win = new Form
             {
                 Text = "将要发送的内容", Font = Ui.Font, ClientSize = new Size(Ui.S(620), Ui.S(520)),
@@ -323,7 +324,7 @@ namespace AlroZo.UI
                 {
                     Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                     Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Ui.Surface,
-                    Font = new Font("Consolas", 9.5f), Text = sb.ToString(),
+                    Font = mono, Text = sb.ToString(),
                 };
                 var pad = new Panel { Dock = DockStyle.Fill, Padding = new Padding(Ui.S(14)), BackColor = Ui.Surface };
                 pad.Controls.Add(box);

@@ -18,6 +18,7 @@ namespace AlroZo.UI
         public event Action RareClicked;
 
         private int count;
+        private int segmentApps;
         private long total;
         private long rareBytes;
         private readonly List<KeyValuePair<string, long>> segments = new List<KeyValuePair<string, long>>();
@@ -50,6 +51,7 @@ namespace AlroZo.UI
                 .OrderByDescending(p => p.Value)
                 .Take(SegmentColors.Length))
                 segments.Add(s);
+            segmentApps = apps.Count(a => a.SizeBytes > 0 && segments.Any(seg => seg.Key == a.Name));
 
             if (usageReady)
             {
@@ -123,6 +125,7 @@ namespace AlroZo.UI
                 Sparkle(g, Width - Ui.S(70), Ui.S(46), Ui.S(54), Color.FromArgb(18, 255, 255, 255));
                 Sparkle(g, Width - Ui.S(150), Height - Ui.S(18), Ui.S(30), Color.FromArgb(14, 255, 255, 255));
                 g.Clip = old;
+                old.Dispose();
             }
 
             int x = Ui.S(26);
@@ -215,6 +218,7 @@ namespace AlroZo.UI
                         g.DrawLine(sep, fx, barRect.Y, fx, barRect.Bottom);
                 }
                 g.Clip = old;
+                old.Dispose();
             }
 
             int legendTop = Ui.S(76);
@@ -240,7 +244,7 @@ namespace AlroZo.UI
             }
 
             // 余数汇总
-            int rest = count - segments.Count;
+            int rest = count - segmentApps;
             // The summary only fills the empty right-hand slot of an odd last row; with an even
             // segment count there is no slot, so it is not drawn.
             if (rest > 0 && segments.Count % 2 == 1)

@@ -458,9 +458,9 @@ namespace AlroZo.UI
             }
             catch (Exception ex) { Ui.Error(this, "清理失败：" + ex.Message); return; }
 
-            // Only file-system sizes count as freed space; registry and other items are left out
-            // even when they have a size.
-            long freed = chosen.Where(i => i.IsFileSystem && i.Size > 0).Sum(i => i.Size);
+            // Only deleted file-system items count as freed space; registry and other items are
+            // left out even when they have a size.
+            long freed = chosen.Where(i => i.IsFileSystem && i.Size > 0 && r.Outcomes.TryGetValue(i, out var o) && o == ItemOutcome.Deleted).Sum(i => i.Size);
             ShowResult(r, freed);
         }
 
@@ -487,7 +487,7 @@ namespace AlroZo.UI
         {
             // The icon is disposed here even when the caller passed it in. The caller must not use
             // it after the form is disposed.
-            if (disposing) appIcon?.Dispose();
+            if (disposing) { appIcon?.Dispose(); tip.Dispose(); }
             base.Dispose(disposing);
         }
     }

@@ -369,6 +369,7 @@ namespace AlroZo.UI
         void ShowSortMenu()
         {
             var menu = new ContextMenuStrip();
+            menu.Closed += (s, e) => BeginInvoke(new Action(menu.Dispose));
             foreach (var (key, text) in new[] { (SortKey.Name, "名称"), (SortKey.Size, "大小"), (SortKey.InstallDate, "安装日期"),
                 (SortKey.LastUsed, "最近使用") })
             {
@@ -863,7 +864,8 @@ namespace AlroZo.UI
                 var batch = new List<KeyValuePair<InstalledApp, Bitmap>>();
                 foreach (var a in snapshot)
                 {
-                    if (token.IsCancellationRequested) return;
+                    // A cancel still pushes the loaded batch, so PushIcons disposes it.
+                    if (token.IsCancellationRequested) break;
                     var bmp = IconLoader.Load(a, px);
                     if (bmp != null) batch.Add(new KeyValuePair<InstalledApp, Bitmap>(a, bmp));
                     // Icons are pushed in groups of 20 to limit UI-thread posts. For example, 95
@@ -931,8 +933,11 @@ namespace AlroZo.UI
         void PushIcons(List<KeyValuePair<InstalledApp, Bitmap>> batch, CancellationToken token)
         {
             if (batch.Count == 0) return;
+            // Bitmaps of a batch that a cancel keeps from the cache are disposed at the cancel.
+            var pending = token.Register(() => { foreach (var kv in batch) kv.Value.Dispose(); });
             SafeInvoke(() =>
             {
+                pending.Dispose();
                 foreach (var kv in batch) iconOf[kv.Key] = kv.Value;
                 list.Invalidate();
             }, token);

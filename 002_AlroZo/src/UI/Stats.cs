@@ -63,6 +63,7 @@ namespace AlroZo.UI
                 g.SetClip(path);
                 Sparkle(g, Width - Ui.S(40), Ui.S(26), Ui.S(26), Color.FromArgb(18, 255, 255, 255));
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
 
             // av is given unscaled and always goes through Ui.S.
