@@ -21,8 +21,8 @@ done
 run=${ALROZO_RUN:-$root/.run}
 
 # build (with the caller's HOME, where dotnet keeps its caches)
-dotnet build "$root/002_AlroZo/AlroZo.csproj" -nologo -v q -clp:ErrorsOnly
-[ -z "$setup" ] || dotnet build "$root/001_AlroZoSetup/AlroZoSetup.csproj" -nologo -v q -clp:ErrorsOnly
+dotnet build "$root/AlroZo/AlroZo.csproj" -nologo -v q -clp:ErrorsOnly
+[ -z "$setup" ] || dotnet build "$root/AlroZoSetup/AlroZoSetup.csproj" -nologo -v q -clp:ErrorsOnly
 make -s -C "$root/stubs/win32"
 
 [ -z "$fresh" ] || rm -rf "$run/C" "$run/home" "$run/registry" "$run/.seeded"
@@ -48,8 +48,8 @@ mkdir -p "$HOME/.mono"
 echo '<configuration><dllmap dll="i:kernel32.dll" target="libkernel32.so"/></configuration>' > "$HOME/.mono/config"
 export LD_LIBRARY_PATH=$root/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} PATH=$root/stubs/bin:$PATH
 
-if [ -n "$setup" ]; then exe=$root/001_AlroZoSetup/bin/Debug/net48/AlroZoSetup.exe
-else exe=$root/002_AlroZo/bin/Debug/net48/AlroZo.exe; fi
+if [ -n "$setup" ]; then exe=$root/AlroZoSetup/bin/Debug/net48/AlroZoSetup.exe
+else exe=$root/AlroZo/bin/Debug/net48/AlroZo.exe; fi
 # Mono has no Windows folder to give for SpecialFolder.Windows (""), so the program's relative
 # "Prefetch" (last-use times) resolves against the working folder: start in %windir%.
 cd "$windir"

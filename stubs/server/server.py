@@ -9,7 +9,7 @@ ROOT = os.path.dirname(os.path.dirname(os.path.dirname(os.path.realpath(__file__
 RUN = os.path.join(ROOT, '.run')
 PORT = int(os.environ.get('ALROZO_SERVER_PORT') or 8443)
 DATA = os.environ.get('ALROZO_SERVER_DATA') or os.path.join(RUN, 'server')
-SETUP = os.environ.get('ALROZO_SETUP_FILE') or os.path.join(ROOT, '001_AlroZoSetup/bin/Debug/net48/AlroZoSetup.exe')
+SETUP = os.environ.get('ALROZO_SETUP_FILE') or os.path.join(ROOT, 'AlroZoSetup/bin/Debug/net48/AlroZoSetup.exe')
 
 
 def pe_version(b):
