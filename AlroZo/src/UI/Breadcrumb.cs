@@ -165,10 +165,10 @@ namespace AlroZo.UI
                 return;
             }
             var lc = DiskPage.LevelColors(advice.Level);
-            Color fill = lc.Item1, ink = lc.Item2;
-            int h = Ui.S(14);
+            Color fill = lc.bg, ink = lc.fg;
+            int top = Ui.S(14);
             // The returned value is the x where the name starts.
-            int chipW = PageParts.Chip(g, DiskAdvice.LevelText(advice.Level), ml, h + Ui.S(12), fill, ink, Width);
+            int nameX = PageParts.Chip(g, DiskAdvice.LevelText(advice.Level), ml, top + Ui.S(12), fill, ink, Width);
             using (var body = new Font(Ui.ItemFont, FontStyle.Bold))
             {
                 // A negative size gives "", zero gives "0", anything else is formatted. A non-null
@@ -178,16 +178,16 @@ namespace AlroZo.UI
                 // The name gets the width left between the chip and the right-aligned size text.
                 // It is clamped at 0 when the size text is wide.
                 TextRenderer.DrawText(g, name, body,
-                    new Rectangle(chipW + Ui.S(4), h, Math.Max(0, ml + w - chipW - szW - Ui.S(20)), Ui.S(24)), Ui.Text,
+                    new Rectangle(nameX + Ui.S(4), top, Math.Max(0, ml + w - nameX - szW - Ui.S(20)), Ui.S(24)), Ui.Text,
                     TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-                TextRenderer.DrawText(g, sz, Ui.Font, new Rectangle(ml + w - szW, h, szW, Ui.S(24)), Ui.Muted,
+                TextRenderer.DrawText(g, sz, Ui.Font, new Rectangle(ml + w - szW, top, szW, Ui.S(24)), Ui.Muted,
                     TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
             }
             if (!string.IsNullOrEmpty(path))
-                TextRenderer.DrawText(g, path, Ui.SmallFont, new Rectangle(ml, h + Ui.S(28), w, Ui.SmallFont.Height), Ui.Faint,
+                TextRenderer.DrawText(g, path, Ui.SmallFont, new Rectangle(ml, top + Ui.S(28), w, Ui.SmallFont.Height), Ui.Faint,
                     TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.PathEllipsis);
             // cap is the width of the label column. The second row sits S(24) below the first.
-            int y = h + Ui.S(50), cap = Ui.S(74);
+            int y = top + Ui.S(50), cap = Ui.S(74);
             using (var bold = new Font(Ui.Font, FontStyle.Bold))
             {
                 TextRenderer.DrawText(g, "这是什么", bold, new Rectangle(ml, y, cap, Ui.S(22)), Ui.Muted,

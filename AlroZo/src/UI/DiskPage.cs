@@ -21,7 +21,7 @@ namespace AlroZo.UI
         private readonly StatsBanner banner = new StatsBanner();
         private readonly SegmentBar tabs = new SegmentBar();
         private readonly Breadcrumb crumbs = new Breadcrumb();
-        private readonly ModernButton up = Ui.MakeButton("上一级", false, "\uE74A");
+        private readonly ModernButton up = Ui.MakeButton("上一级", false, GlyphUp);
         private readonly RowList list = new RowList(Ui.S(70));
         private readonly DetailStrip detail = new DetailStrip { Dock = DockStyle.Bottom };
         private readonly Panel footer = new Panel { Dock = DockStyle.Bottom, Height = Ui.S(64), BackColor = Ui.PageBg };
@@ -201,8 +201,8 @@ namespace AlroZo.UI
             // The advice column takes 2/5 of what remains, clamped to 190..300 scaled. For
             // example, a width of 1200 minus actions 200, size 110 and a 17 scrollbar leaves 873;
             // 2/5 of that is 349, clamped to 300.
-            int advice = list.ClientSize.Width - actions - list.Columns[2].Width - SystemInformation.VerticalScrollBarWidth;
-            int target = Math.Max(Ui.S(190), Math.Min(Ui.S(300), advice * 2 / 5));
+            int remaining = list.ClientSize.Width - actions - list.Columns[2].Width - SystemInformation.VerticalScrollBarWidth;
+            int target = Math.Max(Ui.S(190), Math.Min(Ui.S(300), remaining * 2 / 5));
             if (list.Columns[1].Width != target) list.Columns[1].Width = target;
             list.FitColumns();
         }
@@ -323,12 +323,12 @@ namespace AlroZo.UI
             // cleanable items at any other level, plus hiberfil and winold whatever their
             // Cleanable flag.
             long safe = junk?.Where(j => j.Cleanable && j.Level == AdviceLevel.Clean).Sum(j => j.Size) ?? 0;
-            long safe2 = junk?.Where(j => (j.Cleanable && j.Level != AdviceLevel.Clean) || j.Key == "hiberfil" || j.Key == "winold").Sum(j => j.Size) ?? 0;
+            long optional = junk?.Where(j => (j.Cleanable && j.Level != AdviceLevel.Clean) || j.Key == "hiberfil" || j.Key == "winold").Sum(j => j.Size) ?? 0;
 
-            banner.Set("\uEDA2", "本地磁盘 (" + drive.TrimEnd('\\') + ")  已用 " + pct + "%",
+            banner.Set(GlyphDrive, "本地磁盘 (" + drive.TrimEnd('\\') + ")  已用 " + pct + "%",
                 total > 0 ? "可用 " + PathUtil.FormatSize(free) + "，共 " + PathUtil.FormatSize(total) + warn : "无法读取磁盘信息",
                 (junk == null ? "…" : safe > 0 ? PathUtil.FormatSize(safe) : "0", "可放心清理"),
-                (junk == null ? "…" : safe2 > 0 ? PathUtil.FormatSize(safe2) : "0", "按需可清理"),
+                (junk == null ? "…" : optional > 0 ? PathUtil.FormatSize(optional) : "0", "按需可清理"),
                 (scan == null ? "…" : scan.BigFiles.Count.ToString(), "大文件"));
             banner.SetUsage(total > 0 ? (double?)used : null);
 
@@ -453,7 +453,7 @@ namespace AlroZo.UI
                 Path = b.Path,
                 Advice = a,
                 Size = b.Size,
-                Glyph = "\uE7C3",
+                Glyph = GlyphFile,
                 Ratio = max > 0 ? (double)b.Size / max : -1,
             };
             r.Actions.Add(("locate", "位置"));
@@ -499,7 +499,7 @@ namespace AlroZo.UI
                         Advice = a,
                         Size = c.Size,
                         Ratio = (double)c.Size / scale,
-                        Glyph = "\uE8B7",
+                        Glyph = GlyphFolder,
                     };
                     // "View" appears only when the folder has subfolders or files; EnterFolder
                     // applies the same rule.
@@ -541,7 +541,7 @@ namespace AlroZo.UI
                     },
                     Size = restSize,
                     Ratio = (double)restSize / scale,
-                    Glyph = "\uE7C3",
+                    Glyph = GlyphFile,
                     Actions = { ("open", "打开") },
                 });
             }
@@ -620,7 +620,7 @@ namespace AlroZo.UI
 
         private List<(string key, string text, Rectangle rect)> ActionLayout(Row r, Rectangle cell)
         {
-            var list = new List<(string, string, Rectangle)>();
+            var buttons = new List<(string, string, Rectangle)>();
             int h = Ui.S(28);
             int y = cell.Y + (cell.Height - h) / 2;
             int right = cell.Right - Ui.S(14);
@@ -633,10 +633,10 @@ namespace AlroZo.UI
                 int w = TextRenderer.MeasureText(a.Text, Ui.SmallFont, Size.Empty,
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width + Ui.S(24);
                 right -= w;
-                list.Insert(0, (a.Action, a.Text, new Rectangle(right, y, w, h)));
+                buttons.Insert(0, (a.Action, a.Text, new Rectangle(right, y, w, h)));
                 right -= Ui.S(6);
             }
-            return list;
+            return buttons;
         }
 
         private string ActionAt(ListViewItem it, Point p)
@@ -667,7 +667,7 @@ namespace AlroZo.UI
                     {
                         // The checkbox is drawn only on the junk tab. The icon tile shifts right
                         // by 34 to clear it.
-                        if (r.Checkable) Ui.DrawCheckBox(g, CheckRect(new Rectangle(cell.X, cell.Y, cell.Width, cell.Height)),
+                        if (r.Checkable) Ui.DrawCheckBox(g, CheckRect(cell),
                             picked.Contains((JunkItem)r.Tag), hot && hotAction == "check");
                         x += Ui.S(34);
                     }
@@ -687,20 +687,19 @@ namespace AlroZo.UI
                     break;
 
                 case 1: // plain-language advice
-                    int ay = mid;
                     int px = cell.X + Ui.S(4);
-                    PageParts.Chip(g, DiskAdvice.LevelText(r.Advice.Level), px, ay - Ui.S(11), badge, badgeFg, cell.Right);
+                    PageParts.Chip(g, DiskAdvice.LevelText(r.Advice.Level), px, mid - Ui.S(11), badge, badgeFg, cell.Right);
                     TextRenderer.DrawText(g, r.Advice.Advice, Ui.SmallFont,
-                        new Rectangle(px + Ui.S(2), ay + Ui.S(6), Math.Max(0, cell.Width - Ui.S(18)), Ui.SmallFont.Height),
+                        new Rectangle(px + Ui.S(2), mid + Ui.S(6), Math.Max(0, cell.Width - Ui.S(18)), Ui.SmallFont.Height),
                         Ui.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                     break;
 
                 case 2: // 大小 + 比例条
-                    var r2 = new Rectangle(cell.X, cell.Y, cell.Width - Ui.S(16), cell.Height);
+                    var sizeRect = new Rectangle(cell.X, cell.Y, cell.Width - Ui.S(16), cell.Height);
                     if (r.Size < 0)
                     {
                         // 「内存 / 休眠文件 / 页面文件」等动态条目没有固定大小
-                        TextRenderer.DrawText(g, "—", Ui.Font, r2, Ui.Faint,
+                        TextRenderer.DrawText(g, "—", Ui.Font, sizeRect, Ui.Faint,
                             TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                         break;
                     }
@@ -709,12 +708,12 @@ namespace AlroZo.UI
                     {
                         // The size text is raised when a ratio bar is drawn beneath it.
                         int ty = r.Ratio >= 0 ? mid - Ui.S(14) : mid - bold.Height / 2;   // 没有大小条时垂直居中，观感更舒展
-                        TextRenderer.DrawText(g, s, bold, new Rectangle(r2.X, ty, r2.Width, bold.Height),
+                        TextRenderer.DrawText(g, s, bold, new Rectangle(sizeRect.X, ty, sizeRect.Width, bold.Height),
                             Ui.Text, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.NoPadding);
                     }
                     if (r.Ratio >= 0)
                     {
-                        var bar = new RectangleF(r2.Right - Ui.S(72), mid + Ui.S(8), Ui.S(72), Ui.S(5));
+                        var bar = new RectangleF(sizeRect.Right - Ui.S(72), mid + Ui.S(8), Ui.S(72), Ui.S(5));
                         using (var track = Ui.RoundRect(bar, bar.Height / 2f))
                         using (var fill = new SolidBrush(item.Selected ? Ui.SelectedTile : Ui.TileBg))
                             g.FillPath(fill, track);
