@@ -483,21 +483,21 @@ namespace AlroZo.Core
             if (isDir && !userData)
             {
                 // 文件夹里装有软件（AppData 中的用户数据除外）→ 指出装的是哪些软件
-                var path2 = PathUtil.Clean(path);
+                var cleanPath = PathUtil.Clean(path);
                 // Take(3) only tells whether there are more than two. At most two names are shown,
                 // with " 等" appended. Owner and the uninstall action are set only when exactly one
                 // app is found.
-                var names = owners.Where(o => PathUtil.IsSameOrUnder(o.Dir, path2))
+                var apps = owners.Where(o => PathUtil.IsSameOrUnder(o.Dir, cleanPath))
                                   .Select(o => o.App).Distinct().Take(3).ToList();
-                if (names.Count > 0)
+                if (apps.Count > 0)
                 {
-                    var who = string.Join("、", names.Take(2).Select(a => $"“{Display(a)}”")) + (names.Count > 2 ? " 等" : "");
+                    var who = string.Join("、", apps.Take(2).Select(a => $"“{Display(a)}”")) + (apps.Count > 2 ? " 等" : "");
                     return new DiskAdvice
                     {
                         Level = AdviceLevel.Uninstall,
-                        Owner = names.Count == 1 ? names[0] : null,
-                        Action = names.Count == 1 ? "uninstall" : null,
-                        What = $"“{Path.GetFileName(path2)}”文件夹，装有 {who}",
+                        Owner = apps.Count == 1 ? apps[0] : null,
+                        Action = apps.Count == 1 ? "uninstall" : null,
+                        What = $"“{Path.GetFileName(cleanPath)}”文件夹，装有 {who}",
                         Advice = "不要直接删除文件夹；不再使用的软件请在轻卸里卸载",
                     };
                 }
@@ -559,13 +559,13 @@ namespace AlroZo.Core
         /// 看不出是谁的文件夹：名字本身像软件名的，找出名称或发布者以这个词开头的已安装软件，最多两个
         static List<InstalledApp> GuessApps(string folder)
         {
-            string f = lx(folder);
-            // Names shorter than 3 characters after lx, names in Keywords.GenericDirNames, and
+            string f = NormalizeName(folder);
+            // Names shorter than 3 characters after NormalizeName, names in Keywords.GenericDirNames, and
             // "microsoft" / "windows" produce no guess. These would match many unrelated apps.
             if (f.Length < 3 || Keywords.GenericDirNames.Contains(folder) || f == "microsoft" || f == "windows")
                 return new List<InstalledApp>();
             // 要求以这个词开头，而不是只要含有这个词，避免一个常见词匹配到一串无关软件
-            return allApps.Where(a => lx(a.Publisher).StartsWith(f) || lx(a.Name).StartsWith(f))
+            return allApps.Where(a => NormalizeName(a.Publisher).StartsWith(f) || NormalizeName(a.Name).StartsWith(f))
                           .GroupBy(a => a.Name).Select(g => g.First())
                           .OrderByDescending(a => a.SizeBytes).Take(2).ToList();
         }
@@ -604,6 +604,6 @@ namespace AlroZo.Core
 
         // ---------------------------------------------------------------
         /// 名字比较用：去掉空格、逗号和句点，再转成小写
-        internal static string lx(string s) => (s ?? "").Replace(" ", "").Replace(",", "").Replace(".", "").ToLowerInvariant();
+        internal static string NormalizeName(string s) => (s ?? "").Replace(" ", "").Replace(",", "").Replace(".", "").ToLowerInvariant();
     }
 }
