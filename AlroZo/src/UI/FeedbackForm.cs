@@ -305,7 +305,7 @@ namespace AlroZo.UI
             // Fill runs first so the preview reflects the current, even unvalidated, input and the
             // current diagnostics choice.
             Fill();
-            string json = FeedbackService.Build(report).Item2;
+            string json = FeedbackService.Build(report).body;
             // Dump only recognizes nested objects as Dictionary<string, object> and arrays as
             // ArrayList.
             var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);

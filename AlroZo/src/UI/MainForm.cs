@@ -373,14 +373,13 @@ namespace AlroZo.UI
             foreach (var (key, text) in new[] { (SortKey.Name, "名称"), (SortKey.Size, "大小"), (SortKey.InstallDate, "安装日期"),
                 (SortKey.LastUsed, "最近使用") })
             {
-                var k = key;
-                var item = new ToolStripMenuItem(text) { Checked = sorter.Key == k };
+                var item = new ToolStripMenuItem(text) { Checked = sorter.Key == key };
                 item.Click += (s, e) =>
                 {
                     // Picking the current key again flips the direction. A new key sorts names
                     // ascending and the other keys descending.
-                    if (sorter.Key == k) sorter.Ascending = !sorter.Ascending;
-                    else { sorter.Key = k; sorter.Ascending = k == SortKey.Name; }
+                    if (sorter.Key == key) sorter.Ascending = !sorter.Ascending;
+                    else { sorter.Key = key; sorter.Ascending = key == SortKey.Name; }
                     list.Sort();
                     UpdateSortButton();
                 };
@@ -410,7 +409,7 @@ namespace AlroZo.UI
                 Show();
                 // Prefer the last visible owned dialog. A modal dialog would otherwise stay hidden
                 // behind the main form, which cannot take input while it is open.
-                var target = OwnedForms.LastOrDefault(f => f.Visible) ?? (Form)this;
+                var target = OwnedForms.LastOrDefault(f => f.Visible) ?? this;
                 NativeMethods.SetForegroundWindow(target.Handle);
                 target.Activate();
                 return;
@@ -438,7 +437,7 @@ namespace AlroZo.UI
         {
             var pending = Diag.PendingCrash();
             if (pending == null) return;
-            var info = pending.Value.Item2;
+            var info = pending.Value.report;
             // Use a generic line if the crash record has no summary.
             string summary = info.TryGetValue("summary", out var s) ? Convert.ToString(s) : "轻卸意外关闭";
             if (Ui.Ask(this, "轻卸上次意外关闭了：\n" + summary + "\n\n要把错误信息发给开发者，帮助修复这个问题吗？", MessageBoxIcon.Warning))
@@ -629,8 +628,8 @@ namespace AlroZo.UI
                         sub.Insert(0, app.IsOrphan ? "无效条目：程序文件已不存在" : "卸载程序已丢失");
                         subColor = Ui.Danger;
                     }
-                    int tx1 = tx + tile + Ui.S(14);
-                    var tb = new Rectangle(tx1, cell.Y, Math.Max(0, cell.Right - tx1 - Ui.S(8)), cell.Height);
+                    int textX = tx + tile + Ui.S(14);
+                    var tb = new Rectangle(textX, cell.Y, Math.Max(0, cell.Right - textX - Ui.S(8)), cell.Height);
                     RowList.DrawTwoLines(g, tb, app.Name,
                         sub.Count > 0 ? string.Join("  ·  ", sub) : "未知发布者", Ui.Text, subColor, null, false);
                     break;

@@ -62,7 +62,7 @@ namespace AlroZo.UI
 
             tabs.BackColor = Ui.PageBg;
             tabs.Add("全部", "全部", -1);
-            foreach (var g in FileAssoc.Common) tabs.Add(g.Item1, g.Item1, -1);
+            foreach (var g in FileAssoc.Common) tabs.Add(g.Group, g.Group, -1);
             tabs.Add("失效", "失效", -1);
             tabs.SelectedChanged += key =>
             {
@@ -135,9 +135,8 @@ namespace AlroZo.UI
             list.SetEmptyText("正在读取…");
             try
             {
-                var result = await System.Threading.Tasks.Task.Run(() =>
+                common = await System.Threading.Tasks.Task.Run(() =>
                     FileAssoc.CommonExts.Select(e => FileAssoc.Query(e, true)).ToList());
-                common = result;
                 LoadIcons(common);
             }
             catch { common = new List<AssocInfo>(); }

@@ -97,12 +97,12 @@ namespace AlroZo.UI
             var col = AvatarColors[Math.Abs(h % AvatarColors.Length)];
             var soft = Ui.Soft(col.bg, col.fg);
             using (GraphicsPath path = Ui.RoundRect(r, r.Width / 4f))
-            using (SolidBrush b = new SolidBrush(soft.Item1))
+            using (SolidBrush b = new SolidBrush(soft.bg))
                 g.FillPath(b, path);
             // Null or blank names fall back to "?".
             string ch = name.Length > 0 ? char.ToUpperInvariant(name[0]).ToString() : "?";
             using (Font f = new Font(Ui.Font.FontFamily, 12f, FontStyle.Bold))
-                TextRenderer.DrawText(g, ch, f, r, soft.Item2, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, ch, f, r, soft.fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
 
         public static string Day(DateTime t)
