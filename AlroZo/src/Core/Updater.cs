@@ -91,8 +91,7 @@ namespace AlroZo.Core
             using (HttpResponseMessage resp = await Http.GetAsync(ManifestSource, token).ConfigureAwait(false))
             {
                 resp.EnsureSuccessStatusCode();
-                byte[] data = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                json = Encoding.UTF8.GetString(data);
+                json = Encoding.UTF8.GetString(await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
             }
             UpdateInfo info = Parse(json);
             return info.Version > Current ? info : null;
@@ -100,10 +99,9 @@ namespace AlroZo.Core
 
         private static UpdateInfo Parse(string json)
         {
-            JavaScriptSerializer js = new JavaScriptSerializer();
             // Encoding.UTF8.GetString keeps a leading byte-order mark as U+FEFF, and the
             // serializer would reject it.
-            var dict = js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json.TrimStart('\uFEFF'));
+            var dict = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(json.TrimStart('\uFEFF'));
             string Str(string key)
             {
                 object v;
@@ -195,12 +193,11 @@ namespace AlroZo.Core
         {
             // Shell execution lets Windows show the elevation prompt when the installer requires
             // administrator rights.
-            ProcessStartInfo psi = new ProcessStartInfo(setupFile, "/update")
+            Process.Start(new ProcessStartInfo(setupFile, "/update")
             {
                 UseShellExecute = true,
                 WorkingDirectory = Path.GetDirectoryName(setupFile)
-            };
-            Process.Start(psi);
+            });
         }
     }
 }

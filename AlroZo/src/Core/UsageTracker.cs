@@ -77,15 +77,13 @@ namespace AlroZo.Core
             @"driver|驱动|runtime|redistributable|运行库|sdk|framework|update|helper|service|组件|component|生成工具|build tools",
             RegexOptions.IgnoreCase);
 
-        private struct CandidateSet { public HashSet<string> names; }
-
-        private static void AddCandidate(string path, ref CandidateSet set)
+        private static void AddCandidate(string path, HashSet<string> names)
         {
             // 只取 exe 作为候选，排除 uninstall/crash/update 等辅助程序。
             string fileName = Path.GetFileName(path ?? "");
             // The set ignores case, because it is looked up against prefetch names with the same
             // comparer.
-            if (fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !BackgroundExe.IsMatch(fileName)) set.names.Add(fileName);
+            if (fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !BackgroundExe.IsMatch(fileName)) names.Add(fileName);
         }
 
         /// <summary>
@@ -118,12 +116,11 @@ namespace AlroZo.Core
             return "超过一年";
         }
 
-    private static IEnumerable<string> CandidateExes(InstalledApp app, CancellationToken token)
+        private static IEnumerable<string> CandidateExes(InstalledApp app, CancellationToken token)
         {
-            CandidateSet set;
-            set.names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The icon's exe counts as a candidate even when it lies outside the install folder.
-            AddCandidate(PathUtil.ParseIconLocation(app.DisplayIcon, out int _), ref set);
+            AddCandidate(PathUtil.ParseIconLocation(app.DisplayIcon, out int _), names);
             string dir = app.InstallLocation;
             if (dir != null && Directory.Exists(dir) && !SafetyGuard.IsProtectedPath(dir))
             {
@@ -134,10 +131,10 @@ namespace AlroZo.Core
                     // The scan stops after 400 files. On cancellation, the candidates found so far
                     // are still used, and Analyze still marks the app as scanned.
                     if (++seen > 400) break;
-                    AddCandidate(f, ref set);
+                    AddCandidate(f, names);
                 }
             }
-            return set.names;
+            return names;
         }
     }
 }

@@ -318,7 +318,7 @@ namespace AlroZo.UI
             switch (k)
             {
                 case LeftoverKind.Folder: return ("\uE8B7", Color.FromArgb(0xBA, 0x75, 0x17), Color.FromArgb(0xFD, 0xF3, 0xE1));
-                case LeftoverKind.File: return ("\uE8A5", Color.FromArgb(0x18, 0x5F, 0xA5), Color.FromArgb(0xE6, 0xF1, 0xFB));
+                case LeftoverKind.File: return ("\uE8A5", Ui.BlueText, Ui.BlueSoft);
                 case LeftoverKind.RegistryKey:
                 case LeftoverKind.RegistryValue: return ("\uE943", Ui.Accent, Ui.AccentSoft);
                 case LeftoverKind.Service: return ("\uE713", Color.FromArgb(0x0F, 0x6E, 0x56), Color.FromArgb(0xE1, 0xF5, 0xEE));
